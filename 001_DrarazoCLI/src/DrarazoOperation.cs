@@ -1,0 +1,27 @@
+using DrarazoCLI;
+
+internal class DrarazoOperation
+{
+    private DrarazoWndCLI oform;
+
+    private CDrarazoApiCLI drarazoApi;
+
+    private static DrarazoOperation instance = null;
+
+    private DrarazoOperation()
+    {
+        oform = new DrarazoWndCLI();
+        // Reads the static once at construction; a later assignment to g_drarazoCli does not reach
+        // drarazoApi.
+        drarazoApi = DrarazoWndCLI.g_drarazoCli;
+    }
+
+    public static DrarazoOperation GetInstance()
+    {
+        if (instance == null)
+        {
+            instance = new DrarazoOperation();
+        }
+        return instance;
+    }
+}

@@ -1,0 +1,912 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.Diagnostics;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using System.Text;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.UI;
+using System.Runtime.InteropServices;
+using System.Resources;
+using System.IO;
+using static RevitRemoteAccess.DrarazoFile_Methods;
+using RevitEntities;
+using RevitRemoteAccess.RevitNet_Revit2024p;
+using RevitRemoteAccess;
+using DrarazoCommon;
+
+namespace RevitExporter
+{
+	internal class ExportContextExport: IExportContext
+	{
+	private OptionsExporter exportingOptions = null;
+		private Options geometryOptions = null;
+		private Document mainDocument = null;
+		private Stack<Autodesk.Revit.DB.Transform> transformationStack = new Stack<Autodesk.Revit.DB.Transform>();
+
+		private Stack<Document> documentStack = new Stack<Document>();
+
+		private HashSet<int> exportedDecals = new HashSet<int>();
+
+		private bool hasGeometry = false;
+
+		private int modelNodeId = 0;
+
+		private Dictionary<int, Autodesk.Revit.DB.Transform> modelNodes = new Dictionary<int, Autodesk.Revit.DB.Transform>();
+
+		private RevitMaterialManager materialManager = null;
+
+		private ulong currentDocumentUID = ulong.MaxValue;
+		private ulong currentMaterialUID = ulong.MaxValue;
+		
+		private bool isElementDoubleSided = false;
+
+		private Dictionary<ulong, IList<IRevitMesh>> materialIdToMeshes = new Dictionary<ulong, IList<IRevitMesh>>();		
+		private IList<IRevitMesh> currentMeshes = null;
+		
+		public bool IsSolidsPass = false;
+		public bool HasSolids = false;
+		private int nSolids = 0;
+		private readonly Stopwatch clock = new Stopwatch();
+		private ulong nVertices = 0uL;
+		private unsafe tagMapModelData* m_pModelData;
+
+		public StreamWriter streamWriter = null;
+		public int numEle = 0;
+
+		private void SelectCurrentDocument()
+		{
+			// Both keys are reset so the next material lookup always misses the cache and
+			// reselects under the new document key.
+			currentDocumentUID = ulong.MaxValue;
+			currentMaterialUID = ulong.MaxValue;
+
+			if (this.documentStack.Count > 0)
+			{
+				// The document hash fills the high 32 bits and element or material ids fill the
+				// low 32, so ids from a linked document and the host stay apart in the same key
+				// space.
+				ulong documentUID = (ulong)documentStack.Peek().GetHashCode() << 32;
+				currentDocumentUID = documentUID & 0xFFFFFFFF00000000uL;
+			}
+		}
+
+		private void SelectCurrentMaterial(ulong materialUID)
+		{
+			this.currentMaterialUID = materialUID;
+			// Meshes are grouped by material key; a new key gets its own list so later faces with
+			// the same material append to it.
+			if (!materialIdToMeshes.TryGetValue(materialUID, out currentMeshes))
+			{
+				List<IRevitMesh> list = new List<IRevitMesh>(100);
+				currentMeshes = list;
+				materialIdToMeshes.Add(currentMaterialUID, list);
+			}
+		}
+
+		private ulong GetElementUID(ElementId eId)
+		{
+			// A negative IntegerValue sign-extends to 64 bits and sets the high bits, so it
+			// overwrites the document part of the key.
+			ulong elementId = (ulong)eId.IntegerValue;
+			ulong documentUID = this.currentDocumentUID;
+			return documentUID | elementId;
+		}
+
+		private void MakeTexturePathsRelative(List<MaterialInfo> usedMaterials)
+		{
+			int num = 0;
+			if (0 < usedMaterials.Count)
+			{
+				do
+				{
+					MaterialInfo materialInfo = usedMaterials[num];
+					if (materialInfo.ColorTexture.strPath != "")
+					{
+						materialInfo.ColorTexture.strPath = "textures\\" + RevitMaterialManager.CleanPath(Path.GetFileName(materialInfo.ColorTexture.strPath), exportingOptions.UnicodeSupport);
+					}
+					num = num + 1;
+				}
+				while (num < usedMaterials.Count);
+			}
+		}
+
+		private void CollectTextures(List<MaterialInfo> usedMaterials)
+		{
+			Dictionary<string, int> dictionary = new Dictionary<string, int>();
+			bool flag = true;
+			for (int num = 0; num < usedMaterials.Count; num += 1)
+			{
+				string strPath = usedMaterials[num].ColorTexture.strPath;
+				string path = Path.GetDirectoryName(exportingOptions.FilePath) + Path.DirectorySeparatorChar + "textures";
+				if (flag)
+				{
+					flag = false;
+					try
+					{
+						Directory.CreateDirectory(path);
+					}
+					catch (Exception ex)
+					{
+						MyException.ShowException(ex);
+					}
+				}
+				if (!dictionary.ContainsKey(strPath) && strPath != "")
+				{
+					dictionary.Add(usedMaterials[num].ColorTexture.strPath, num);
+					if (!(strPath == ""))
+					{
+						string fileName = path + Path.DirectorySeparatorChar + RevitMaterialManager.CleanPath(Path.GetFileName(strPath), exportingOptions.UnicodeSupport);
+						if (!File.Exists(fileName))
+						{
+							try
+							{
+								File.Copy(strPath, fileName);
+							}
+							catch (Exception ex)
+							{
+								MyException.ShowException(ex);
+							}
+						}
+					}
+				}
+			}
+		}
+
+		private Autodesk.Revit.DB.Transform GetProjectLocationTransform(int insertionPoint)
+		{
+			Autodesk.Revit.DB.Transform transform = Autodesk.Revit.DB.Transform.Identity;
+			IEnumerator<Element> enumerator = new FilteredElementCollector(mainDocument).OfClass(typeof(BasePoint)).GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				try
+				{
+					if (enumerator.Current is BasePoint basePoint)
+					{
+						int isShared = (basePoint.IsShared ? 1 : 0);
+						int num;
+						// An InsertionPoint of 0 picks the project base point (IsShared false);
+						// any other value picks the survey point.
+						if (insertionPoint == 0)
+						{
+							num = 0;
+						}
+						else
+						{
+							num = 1;
+						}
+						if (isShared == num)
+						{
+							double num3 = 0.0;
+							Parameter parameter = enumerator.Current.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
+							if (parameter != null)
+							{
+								num3 = parameter.AsDouble();
+							}
+							// The north angle is negated so that inverting this transform later
+							// rotates back by the stored angle.
+							transform = GetTransformFromLocation(basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(), 0.0 - num3);
+						}
+					}
+				}
+				catch (Exception ex)
+				{
+					MyException.ShowException(ex);
+				}
+			}
+			ProjectPosition projectPosition = MulitVerFunc.GetProjectPosition(mainDocument);
+			double angle = projectPosition.Angle;
+			double elevation = projectPosition.Elevation;
+			double northSouth = projectPosition.NorthSouth;
+			double eastWest = projectPosition.EastWest;
+			Autodesk.Revit.DB.Transform transform2 = Autodesk.Revit.DB.Transform.CreateRotation(XYZ.BasisZ, angle);
+			Autodesk.Revit.DB.Transform transform3 = Autodesk.Revit.DB.Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * transform2;
+			// The base point transform is undone first, then the project position is applied:
+			// rotation about Z, then translation by east-west, north-south and elevation.
+			return transform.Inverse * transform3;
+		}
+
+		private Autodesk.Revit.DB.Transform GetTransformFromLocation(double eastWest, double northSouth, double elevation, double northAngle)
+		{
+			Autodesk.Revit.DB.Transform transform = Autodesk.Revit.DB.Transform.CreateRotation(XYZ.BasisZ, northAngle);
+			return Autodesk.Revit.DB.Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * transform;
+		}
+
+		private void ExportSolids(Element element)
+		{
+			IEnumerator<GeometryObject> enumerator = element.get_Geometry(geometryOptions).GetEnumerator();
+			if (enumerator.MoveNext())
+			{
+				do
+				{
+					ExportGeometryObject(enumerator.Current);
+				}
+				while (enumerator.MoveNext());
+			}
+		}
+
+		private void ExportGeometryObject(GeometryObject geometryObject)
+		{
+			if (geometryObject != null && geometryObject.Visibility == Visibility.Visible && !(documentStack.Peek().GetElement(geometryObject.GraphicsStyleId) is GraphicsStyle graphicsStyle && graphicsStyle.Name.Contains("Light Source")))
+			{
+				GeometryInstance geometryInstance = geometryObject as GeometryInstance;
+				if (geometryInstance != null)
+				{
+					// Nested instances compose their transform onto the current top, so each mesh
+					// is placed in project coordinates; the matching Pop restores the parent.
+					transformationStack.Push(transformationStack.Peek().Multiply(geometryInstance.Transform));
+					GeometryElement symbolGeometry = geometryInstance.GetSymbolGeometry();
+					if (symbolGeometry != null)
+					{
+						IEnumerator<GeometryObject> enumerator = symbolGeometry.GetEnumerator();
+						if (enumerator.MoveNext())
+						{
+							do
+							{
+								ExportGeometryObject(enumerator.Current);
+							}
+							while (enumerator.MoveNext());
+						}
+					}
+					transformationStack.Pop();
+				}
+				else
+				{
+					Solid solid = geometryObject as Solid;
+					if (solid != null)
+					{
+						ExportSolid(solid);
+					}
+				}
+			}
+		}
+
+		private void ExportSolid(Solid solid)
+		{
+			int num = 0;
+			while (true)
+			{
+				if (num < solid.Faces.Size)
+				{
+					Face face = solid.Faces[num];
+					if (face != null)
+					{
+						double levelOfDetail = exportingOptions.LevelOfDetail;
+						// Triangulate takes a detail value in the 0 to 1 range; the level of
+						// detail is scaled down by the shared divider to get into it.
+						double num2 = levelOfDetail / OptionsGlobal.ManualTessellatorDivider;
+						Autodesk.Revit.DB.Mesh mesh = face.Triangulate(num2);
+						// Visibility value 3 is excluded; meshes with any other visibility are
+						// kept.
+						if (mesh != null && (int)mesh.Visibility != 3)
+						{
+							ulong materialUID = (ulong)face.MaterialElementId.IntegerValue;
+							ulong documentUID = currentDocumentUID;
+							// Face materials use the same document-plus-id key as OnMaterial, so
+							// solids and polymeshes with one material share a mesh list.
+							ulong num3 = documentUID | materialUID;
+							if (currentMaterialUID != num3)
+							{
+								RevitMaterialManager revitMaterialManager = materialManager;
+								ulong materialUID2 = num3;
+								Face face2 = face;
+								Document document = documentStack.Peek();
+								ulong materialUID3 = revitMaterialManager.SelectMaterial(materialUID2, face2, document);
+								SelectCurrentMaterial(materialUID3);
+							}
+							// The transform at the top of the stack is captured now; the stack
+							// changes after this call returns.
+							IRevitMesh revitMesh = new RevitMeshSIMD(transformationStack.Peek(), mesh);
+							revitMesh.SetDoubleSided(isElementDoubleSided);
+							ulong num4 = (ulong)revitMesh.GetVerticesCount();
+							nVertices += (ulong)num4;
+							currentMeshes.Add(revitMesh);
+						}
+					}
+					num++;
+					continue;
+				}
+				break;
+			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementDecal(Element element)
+		{
+			ElementId typeId = element.GetTypeId();
+			ElementType elementType = documentStack.Peek().GetElement(typeId) as ElementType;
+			// The decal family name differs by Revit UI language, so the match uses the localized
+			// name for the running language.
+			if (elementType != null && !(elementType.FamilyName != GetLocalizedDecalName(CsAddpanel.m_application.ControlledApplication.Language)))
+			{
+				return true;
+			}
+			return false;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsDecalCurved(Element element)
+		{
+			GeometryElement geometryElement = element.get_Geometry(geometryOptions);
+			try
+			{
+				int arcCount = 0;
+				foreach (GeometryObject current in geometryElement)
+				{
+					if (current.GetType().Name == "Arc")
+					{
+						arcCount = arcCount + 1;
+					}
+				}
+				// A curved decal is recognised by its geometry holding exactly two arcs; any other
+				// count is treated as flat.
+				return arcCount == 2;
+			}
+			catch (Exception ex)
+			{
+				MyException.ShowException(ex);
+			}
+			return false;
+		}
+
+		private void ExportDecal(Element element)
+		{
+			if (IsDecalCurved(element))
+			{
+				ExportDecalCurved(element);
+			}
+			else
+			{
+				ExportDecalFlat(element);
+			}
+		}
+
+		private void ExportDecalFlat(Element decalElement)
+		{
+			// The id is recorded so a decal met again during traversal is not emitted twice.
+			exportedDecals.Add(decalElement.Id.IntegerValue);
+			currentMaterialUID = materialManager.SelectMaterial(decalElement);
+			SelectCurrentMaterial(currentMaterialUID);
+			Autodesk.Revit.DB.Transform transform = transformationStack.Peek();
+			GeometryElement geometryElement = decalElement.get_Geometry(geometryOptions);
+			List<XYZ> list = new List<XYZ>(4);
+			foreach (GeometryObject current in geometryElement)
+			{
+				if (current.GetType().Name == "Line" && current is Line line)
+				{
+					list.Add(line.Origin);
+				}
+			}
+			// Two triangles, (0,2,1) and (0,3,2), split the quad built from the line origins; this
+			// needs at least four lines in drawing order.
+			List<int> facetIndices = new List<int>(6)
+			{
+				0,
+				2,
+				1,
+				0,
+				3,
+				2
+			};
+			List<UV> textureUVs = new List<UV>(4)
+			{
+				new UV(0.0, 1.0),
+				new UV(1.0, 1.0),
+				new UV(1.0, 0.0),
+				new UV(0.0, 0.0)
+			};
+			IRevitMesh revitMesh = new RevitMeshSIMD(transform, list, facetIndices, null, textureUVs);
+			// Decals are forced double-sided so they show from either side of the host surface.
+			revitMesh.SetDoubleSided(isDoubleSided: true);
+			currentMeshes.Add(revitMesh);
+		}
+
+		private void ExportDecalCurved(Element decalElement)
+		{
+			exportedDecals.Add(decalElement.Id.IntegerValue);
+			currentMaterialUID = materialManager.SelectMaterial(decalElement);
+			SelectCurrentMaterial(currentMaterialUID);
+			Autodesk.Revit.DB.Transform transform = transformationStack.Peek();
+			GeometryElement geometryElement = decalElement.get_Geometry(geometryOptions);
+			Arc arc = null;
+			Arc arc2 = null;
+			IEnumerator<GeometryObject> enumerator = geometryElement.GetEnumerator();
+			bool isVertical = true;
+			bool flag = true;
+			if (enumerator.MoveNext())
+			{
+				do
+				{
+					GeometryObject current = enumerator.Current;
+					if (current.GetType().Name == "Arc")
+					{
+						// isVertical stays true only if no arc is the first geometry object; a
+						// decal that starts with an arc gets its UVs laid out along the other
+						// axis.
+						isVertical = isVertical && !flag;
+						if (arc == null)
+						{
+							arc = (Arc)current;
+						}
+						else
+						{
+							arc2 = (Arc)current;
+						}
+					}
+					flag = false;
+				}
+				while (enumerator.MoveNext());
+			}
+			IList<XYZ> list = arc.Tessellate();
+			IList<XYZ> list2 = arc2.Tessellate();
+			int count = list.Count;
+			int count2 = list2.Count;
+			int num2 = count2 + count;
+			// Each of the count-1 segments between the arcs becomes two triangles, six indices, so
+			// 4 points per arc give 18 indices.
+			int num3 = count * 6 - 6;
+			List<XYZ> list3 = new List<XYZ>(num2);
+			List<UV> list4 = new List<UV>(num2);
+			// The UV step spreads the points evenly across 0 to 1; for 5 points the step is 0.25.
+			// A single-point arc divides by zero.
+			double num4 = 1.0 / (double)(count - 1);
+			int i = 0;
+			if (0 < count)
+			{
+				do
+				{
+					list3.Add(list[i]);
+					if (isVertical)
+					{
+						list4.Add(new UV(1.0 - (double)i * num4, 1.0));
+					}
+					else
+					{
+						list4.Add(new UV(0.0, 1.0 - (double)i * num4));
+					}
+					i++;
+				}
+				while (i < count);
+			}
+			num4 = 1.0 / (double)(count2 - 1);
+			int j = 0;
+			if (0 < count2)
+			{
+				do
+				{
+					list3.Add(list2[j]);
+					if (isVertical)
+					{
+						list4.Add(new UV((double)j * num4, 0.0));
+					}
+					else
+					{
+						list4.Add(new UV(1.0, (double)j * num4));
+					}
+					j++;
+				}
+				while (j < count2);
+			}
+			List<int> list5 = new List<int>(num3);
+			int num5 = 0;
+			if (0 < count - 1)
+			{
+				// The second arc is walked backwards from its last index (count*2-1), which
+				// assumes both arcs tessellate to the same point count and run in opposite
+				// directions.
+				int num6 = count * 2 - 1;
+				do
+				{
+					list5.Add(num5);
+					list5.Add(num5 + 1);
+					list5.Add(num6);
+					list5.Add(num5 + 1);
+					list5.Add(num6 - 1);
+					list5.Add(num6);
+					num5++;
+					num6--;
+				}
+				while (num5 < count - 1);
+			}
+			IRevitMesh revitMesh = new RevitMeshSIMD(transform, list3, list5, null, list4);
+			revitMesh.SetDoubleSided(isDoubleSided: true);
+			currentMeshes.Add(revitMesh);
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementStructural(Element element)
+		{
+			Category category = element.Category;
+			if (category != null)
+			{
+				int integerValue = category.Id.IntegerValue;
+				if (integerValue == -2001320
+					|| integerValue == -2000175
+					|| integerValue == -2000017
+					|| integerValue == -2000018
+					|| integerValue == -2000019
+					|| integerValue == -2000020
+					|| integerValue == -2000126)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementRailings(Element element)
+		{
+			Category category = element.Category;
+			if (category != null)
+			{
+				int integerValue = category.Id.IntegerValue;
+				if (integerValue == -2000175 || integerValue == -2000126)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementLink(Element element)
+		{
+			Category category = element.Category;
+			if (category != null)
+			{
+				int integerValue = category.Id.IntegerValue;
+				int num = -2001352;
+				if (integerValue.Equals(num))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementInInteriorCategory(Element element)
+		{
+			Category category = element.Category;
+			if (category != null)
+			{
+				int integerValue = category.Id.IntegerValue;
+				if (integerValue == -2000080
+					|| integerValue == -2001000
+					|| integerValue == -2001040
+					|| integerValue == -2001060
+					|| integerValue == -2001100
+					|| integerValue == -2001140
+					|| integerValue == -2001160
+					|| integerValue == -2001350
+					|| integerValue == -2008013
+					|| integerValue == -2008075
+					|| integerValue == -2008077
+					|| integerValue == -2008079
+					|| integerValue == -2008081
+					|| integerValue == -2008085
+					|| integerValue == -2008083
+					|| integerValue == -2008087
+					|| integerValue == -2000151
+					|| integerValue == -2001120)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool IsElementInDoubleSidedCategory(Element element)
+		{
+			Category category = element.Category;
+			if (category != null)
+			{
+				Category parent = category;
+				// The check uses the top-level category, so subcategories inherit the double-sided
+				// rule of their root.
+				while (parent.Parent != null)
+				{
+					parent = parent.Parent;
+				}
+				int integerValue = parent.Id.IntegerValue;
+				if (integerValue == -2000038 || integerValue == -2001260 || integerValue == -2000182)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		public unsafe ExportContextExport(Document document, OptionsExporter exportingOptions, tagMapModelData* pModelData)
+		{
+			IsSolidsPass = false;
+			HasSolids = false;
+			streamWriter = null;
+			numEle = 0;
+			this.m_pModelData = pModelData;
+			mainDocument = document;
+			this.exportingOptions = exportingOptions;
+			RevitMaterialManager revitMaterialManager = new RevitMaterialManager();
+			materialManager = revitMaterialManager;
+			revitMaterialManager.Init(document);
+			// This must be set after Init and before any material is selected so that every
+			// selection honours it.
+			materialManager.MergeIfcMaterials = exportingOptions.MergeIfcMaterials;
+			Options options = mainDocument.Application.Create.NewGeometryOptions();
+			geometryOptions = options;
+			options.ComputeReferences = true;
+			// Fine detail makes ExportSolids and the decal checks read the most detailed geometry
+			// Revit offers.
+			geometryOptions.DetailLevel = ViewDetailLevel.Fine;
+			// The debug log is opened here and closed only in Finish; every element callback
+			// writes to it, so Finish must run.
+			streamWriter = new StreamWriter("C:\\Users\\exampleuser\\Desktop\\模型文件\\模型文件\\debug.txt", false, Encoding.UTF8, 11048576);
+		}
+
+		public string GetLocalizedDecalName(LanguageType currentLanguage)
+		{
+			if (currentLanguage == LanguageType.German)
+			{
+				return "Abziehbild";
+			}
+			if (currentLanguage == LanguageType.French)
+			{
+				return "Vignette";
+			}
+			if (currentLanguage == LanguageType.Italian)
+			{
+				return "Decalcomania";
+			}
+			if (currentLanguage == LanguageType.Japanese)
+			{
+				return "デカル転写";
+			}
+			if (currentLanguage == LanguageType.Korean)
+			{
+				return "??";
+			}
+			if (currentLanguage == LanguageType.Polish)
+			{
+				return "Graffiti";
+			}
+			if (currentLanguage == LanguageType.Spanish)
+			{
+				return "Estampado";
+			}
+			if (currentLanguage == LanguageType.Chinese_Simplified)
+			{
+				return "贴花";
+			}
+			if (currentLanguage == LanguageType.Chinese_Traditional)
+			{
+				return "貼花";
+			}
+			if (currentLanguage == LanguageType.Brazilian_Portuguese)
+			{
+				return "Decalque";
+			}
+			if (currentLanguage == LanguageType.Russian)
+			{
+				return "Деколь";
+			}
+			if (currentLanguage == LanguageType.Czech)
+			{
+				return "Obtisk";
+			}
+			return "Decal";
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public virtual bool Start()
+		{
+			documentStack.Clear();
+			documentStack.Push(mainDocument);
+			SelectCurrentDocument();
+			transformationStack.Clear();
+			// The bottom of the transform stack is the project location, so every mesh ends up
+			// placed by the chosen insertion point.
+			transformationStack.Push(GetProjectLocationTransform(exportingOptions.InsertionPoint));
+			modelNodes.Clear();
+			modelNodeId = 0;
+			clock.Reset();
+			clock.Start();
+			HasSolids = false;
+			nSolids = 0;
+			return true;
+		}
+
+		public virtual void Finish()
+		{
+			streamWriter.Close();
+			this.clock.Stop();
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public virtual bool IsCanceled()
+		{
+			return false;
+		}
+
+		public virtual RenderNodeAction OnViewBegin(ViewNode node)
+		{
+			// The solids pass may tessellate at a different level of detail than the main pass.
+			int num = (IsSolidsPass ? exportingOptions.GetSolidsLOD() : exportingOptions.LevelOfDetail);
+			node.LevelOfDetail = num;
+			return RenderNodeAction.Proceed;
+		}
+
+		public virtual void OnViewEnd(ElementId elementId)
+		{
+		}
+
+		public virtual void OnRPC(RPCNode node)
+		{
+		}
+
+		public virtual RenderNodeAction OnInstanceBegin(InstanceNode node)
+		{
+			ElementId symbolId = node.GetSymbolGeometryId().SymbolId;
+			Autodesk.Revit.DB.Element element = documentStack.Peek().GetElement(symbolId);
+			if (element != null && element.GetType().Name == "CADLinkType")
+			{
+				// Imported CAD geometry is marked double-sided because its faces often lack a
+				// consistent winding.
+				isElementDoubleSided = true;
+			}
+			transformationStack.Push(transformationStack.Peek().Multiply(node.GetTransform()));
+			// hasGeometry is cleared per instance; an instance node is recorded on end only if a
+			// polymesh or solid was emitted inside it.
+			hasGeometry = false;
+			return RenderNodeAction.Proceed;
+		}
+
+		public virtual void OnInstanceEnd(InstanceNode node)
+		{
+			Autodesk.Revit.DB.Transform value = transformationStack.Pop();
+			isElementDoubleSided = false;
+			if (hasGeometry)
+			{
+				// Node ids start at 1 and go up only for instances with geometry, so ids are dense
+				// over exported instances.
+				modelNodes.Add(++modelNodeId, value);
+			}
+		}
+
+		public virtual RenderNodeAction OnLinkBegin(LinkNode node)
+		{
+			// The linked document is pushed before SelectCurrentDocument, so its elements and
+			// materials get keys under the link's own document hash.
+			documentStack.Push(node.GetDocument());
+			transformationStack.Push(transformationStack.Peek().Multiply(node.GetTransform()));
+			SelectCurrentDocument();
+			return RenderNodeAction.Proceed;
+		}
+
+		public virtual void OnLinkEnd(LinkNode node)
+		{
+			documentStack.Pop();
+			transformationStack.Pop();
+			SelectCurrentDocument();
+		}
+
+		public virtual RenderNodeAction OnElementBegin(ElementId elementId)
+		{
+			streamWriter.Write("ElementBegin " + elementId.IntegerValue + "\r\n");
+			Autodesk.Revit.DB.Element element = documentStack.Peek().GetElement(elementId);
+			if (element != null)
+			{
+				if (exportingOptions.SkipInteriorDetails && IsElementInInteriorCategory(element))
+				{
+					return RenderNodeAction.Skip;
+				}
+				isElementDoubleSided = IsElementInDoubleSidedCategory(element);
+				bool isStructural = IsElementStructural(element);
+				// In the solids pass only structural elements and links are visited; links go on
+				// so structural elements inside them are reached.
+				if (IsSolidsPass)
+				{
+					if (isStructural)
+					{
+						nSolids++;
+						if (exportingOptions.OptimizeSolids)
+						{
+							hasGeometry = true;
+							ExportSolids(element);
+							// When solids are optimized the geometry comes from the element's
+							// solids directly, and the tessellated nodes are skipped.
+							return RenderNodeAction.Skip;
+						}
+						return RenderNodeAction.Proceed;
+					}
+					return IsElementLink(element) ? RenderNodeAction.Proceed : RenderNodeAction.Skip;
+				}
+				if (isStructural)
+				{
+					nSolids++;
+					HasSolids = true;
+					// Structural elements are left out of the main pass and counted so a later
+					// solids pass can export them.
+					return RenderNodeAction.Skip;
+				}
+				if (IsElementDecal(element))
+				{
+					if (!exportedDecals.Contains(elementId.IntegerValue))
+					{
+						if (IsDecalCurved(element))
+						{
+							ExportDecalCurved(element);
+						}
+						else
+						{
+							ExportDecalFlat(element);
+						}
+					}
+					return RenderNodeAction.Skip;
+				}
+			}
+			RenderNodeAction result;
+			if (IsSolidsPass)
+			{
+				result = RenderNodeAction.Skip;
+			}
+			else
+			{
+				result = RenderNodeAction.Proceed;
+			}
+			return result;
+		}
+
+		public virtual void OnElementEnd(ElementId elementId)
+		{
+			streamWriter.Write("ElementEnd " + elementId.IntegerValue + "\r\n");
+		}
+
+		public virtual void OnMaterial(MaterialNode materialNode)
+		{
+			try
+			{
+				ulong elementUID = GetElementUID(materialNode.MaterialId);
+				// A material is looked up only when it changes, since consecutive polymeshes
+				// usually share one.
+				if (currentMaterialUID != elementUID)
+				{
+					SelectCurrentMaterial(materialManager.SelectMaterial(elementUID, materialNode, documentStack.Peek()));
+				}
+			}
+			catch (Exception ex)
+			{
+				MyException.ShowException(ex);
+			}
+		}
+
+		public virtual void OnPolymesh(PolymeshTopology polyMesh)
+		{
+			IRevitMesh revitMesh = new RevitMeshSIMD(transformationStack.Peek(), polyMesh);
+			ulong num = (ulong)revitMesh.GetVerticesCount();
+			nVertices += (ulong)num;
+			revitMesh.SetDoubleSided(isElementDoubleSided);
+			hasGeometry = true;
+			// currentMeshes must already be set by OnMaterial; a polymesh before any material
+			// would hit a null list.
+			currentMeshes.Add(revitMesh);
+		}
+
+		public virtual RenderNodeAction OnFaceBegin(FaceNode node)
+		{
+			// Faces are skipped because geometry arrives through OnPolymesh; visiting faces would
+			// duplicate it.
+			return RenderNodeAction.Skip;
+		}
+
+		public virtual void OnFaceEnd(FaceNode node)
+		{
+		}
+
+		public virtual void OnLight(LightNode node)
+		{
+		}
+	}
+}
