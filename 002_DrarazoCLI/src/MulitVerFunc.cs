@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.Exceptions;
 using System.IO;
 using System.Collections;
 

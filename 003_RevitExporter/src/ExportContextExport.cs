@@ -10,11 +10,6 @@ using Autodesk.Revit.UI;
 using System.Runtime.InteropServices;
 using System.Resources;
 using System.IO;
-using static RevitRemoteAccess.DrarazoFile_Methods;
-using RevitEntities;
-using RevitRemoteAccess.RevitNet_Revit2024p;
-using RevitRemoteAccess;
-using DrarazoCommon;
 
 namespace RevitExporter
 {
@@ -87,9 +82,9 @@ namespace RevitExporter
 
 		private ulong GetElementUID(ElementId eId)
 		{
-			// A negative IntegerValue sign-extends to 64 bits and sets the high bits, so it
-			// overwrites the document part of the key.
-			ulong elementId = (ulong)eId.IntegerValue;
+			// Masked to the low 32 bits, so a negative id (-1, no material) keeps the document part of
+			// the key.
+			ulong elementId = (ulong)eId.IntegerValue & 0x00000000ffffffff;
 			ulong documentUID = this.currentDocumentUID;
 			return documentUID | elementId;
 		}
@@ -281,7 +276,7 @@ namespace RevitExporter
 						// kept.
 						if (mesh != null && (int)mesh.Visibility != 3)
 						{
-							ulong materialUID = (ulong)face.MaterialElementId.IntegerValue;
+							ulong materialUID = (ulong)face.MaterialElementId.IntegerValue & 0x00000000ffffffff;
 							ulong documentUID = currentDocumentUID;
 							// Face materials use the same document-plus-id key as OnMaterial, so
 							// solids and polymeshes with one material share a mesh list.
@@ -643,7 +638,7 @@ namespace RevitExporter
 			geometryOptions.DetailLevel = ViewDetailLevel.Fine;
 			// The debug log is opened here and closed only in Finish; every element callback
 			// writes to it, so Finish must run.
-			streamWriter = new StreamWriter("C:\\Users\\exampleuser\\Desktop\\模型文件\\模型文件\\debug.txt", false, Encoding.UTF8, 11048576);
+			streamWriter = new StreamWriter(Path.Combine(Path.GetDirectoryName(exportingOptions.FilePath), "debug.txt"), false, Encoding.UTF8, 11048576);
 		}
 
 		public string GetLocalizedDecalName(LanguageType currentLanguage)

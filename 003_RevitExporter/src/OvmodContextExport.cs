@@ -12,7 +12,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
 using System.Collections;
-using Autodesk.Revit.UI.Selection;
 using System.Threading;
 
 
@@ -341,9 +340,8 @@ namespace RevitExporter
 
                 polyMesh.SetDoubleSided(isElementDoubleSided);
                 ulong verticesCount = (ulong)polyMesh.GetVerticesCount();
-                // Only the vertex count is accumulated here.
                 nVertices += verticesCount;
-                
+                AddCurrentMesh(polyMesh);
             }
         }
 
@@ -441,6 +439,7 @@ namespace RevitExporter
 
             IRevitMesh polyMesh = new RevitMeshSIMD(tr, points, indices, null, uvList);
             polyMesh.SetDoubleSided(true);
+            AddCurrentMesh(polyMesh);
         }
 
         private void ExportDecalCurved(Element decalElement)
@@ -543,6 +542,7 @@ namespace RevitExporter
 
             IRevitMesh polyMesh = new RevitMeshSIMD(tr, points, indices, null, uvList);
             polyMesh.SetDoubleSided(true);
+            AddCurrentMesh(polyMesh);
         }
 
         // detect special categories
@@ -1047,9 +1047,7 @@ namespace RevitExporter
                 m_TextureIndex.Add(idTexture, ++m_idTextureIndex);
             }
 
-            // This returns the most recently assigned index, not the one stored for idTexture. For
-            // a texture already seen, the two can differ.
-            return m_idTextureIndex;
+            return m_TextureIndex[idTexture];
         }
 
     }

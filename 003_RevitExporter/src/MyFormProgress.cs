@@ -1,0 +1,55 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace RevitExporter
+{
+    // The export's progress: a bar up to the number of elements that follows Module1.kk, and Cancel.
+    class MyFormProgress : Form
+    {
+        // Set by Cancel; the export reads it before each element.
+        public volatile bool m_bCancel = false;
+
+        private volatile bool m_bFinished = false;
+        private ProgressBar progressBar = new ProgressBar();
+        internal Button buttonCancel = new Button();
+        private Timer timer = new Timer();
+
+        public MyFormProgress(int count)
+        {
+            Text = "导出模型";
+            ClientSize = new Size(384, 80);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            StartPosition = FormStartPosition.CenterScreen;
+            MaximizeBox = false;
+            MinimizeBox = false;
+
+            progressBar.SetBounds(12, 12, 360, 23);
+            progressBar.Maximum = Math.Max(count, 1);
+            buttonCancel.SetBounds(297, 45, 75, 23);
+            buttonCancel.Text = "取消";
+            buttonCancel.Click += (sender, e) => m_bCancel = true;
+            Controls.Add(progressBar);
+            Controls.Add(buttonCancel);
+
+            // The export runs on another thread: the dialog polls its count, and closes once the export has finished.
+            timer.Interval = 100;
+            timer.Tick += (sender, e) =>
+            {
+                progressBar.Value = Math.Min(Module1.kk, progressBar.Maximum);
+                if (m_bFinished)
+                {
+                    timer.Stop();
+                    Close();
+                }
+            };
+            timer.Start();
+        }
+
+        // Called from the export's thread.
+        public void Finish()
+        {
+            m_bFinished = true;
+        }
+    }
+}
