@@ -38,7 +38,7 @@ static class Program
             IExternalCommand command = (IExternalCommand)Assembly.LoadFrom(button.AssemblyName).CreateInstance(button.ClassName);
             string message = "";
             Result result = command.Execute(commandData, ref message, new ElementSet());
-            Console.WriteLine(button.ItemText + " (" + button.ClassName + "): " + result + " " + message);
+            Console.WriteLine(button.ItemText + " (" + button.ClassName + "): " + result + (message == "" ? "" : " " + message));
             foreach (KeyValuePair<string, DateTime> file in WrittenFiles(projectPath).Except(before))
             {
                 Console.WriteLine("  wrote " + file.Key);

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace RevitExporter
@@ -13,7 +14,8 @@ namespace RevitExporter
         private volatile bool m_bFinished = false;
         private ProgressBar progressBar = new ProgressBar();
         internal Button buttonCancel = new Button();
-        private Timer timer = new Timer();
+        private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        private ManualResetEvent closed = new ManualResetEvent(false);
 
         public MyFormProgress(int count)
         {
@@ -43,13 +45,17 @@ namespace RevitExporter
                     Close();
                 }
             };
-            timer.Start();
+            // Started once the dialog's thread has its message queue.
+            Load += (sender, e) => timer.Start();
+            FormClosed += (sender, e) => closed.Set();
         }
 
-        // Called from the export's thread.
+        // Called from the export's thread; returns once the dialog has closed, so that dialogs of two exports never
+        // run at once.
         public void Finish()
         {
             m_bFinished = true;
+            closed.WaitOne();
         }
     }
 }
