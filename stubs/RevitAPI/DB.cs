@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => IntegerValue;
     }
 
-    public enum WorksetKind { OtherWorkset, UserWorkset }
+    public enum WorksetKind { UserWorkset }
 
     public class Workset
     {
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
 
         public string PathName { get; }
         public Application Application { get; }
-        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
         public View ActiveView { get; set; }
 
         public Element GetElement(ElementId id)
@@ -189,7 +189,7 @@ namespace Autodesk.Revit.DB
 
         public ElementId Id { get; }
         public Document Document { get; }
-        public string Name { get; set; }
+        public string Name { get; }
         public Category Category { get; set; }
         public WorksetId WorksetId { get; set; } = new WorksetId(0);
 
@@ -288,7 +288,7 @@ namespace Autodesk.Revit.DB
     {
         public Material(Document document, string name, Color color) : base(document, name) { Color = color; }
 
-        public Color Color { get; set; }
+        public Color Color { get; }
         /// <summary>0 (opaque) to 100.</summary>
         public int Transparency { get; set; }
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;

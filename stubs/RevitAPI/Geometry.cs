@@ -27,8 +27,6 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ b) => X * b.X + Y * b.Y + Z * b.Z;
         public XYZ CrossProduct(XYZ b) => new XYZ(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
         public XYZ Normalize() => this * (1 / Math.Sqrt(DotProduct(this)));
-
-        public override string ToString() => "(" + X + ", " + Y + ", " + Z + ")";
     }
 
     public class UV
@@ -86,9 +84,9 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum Visibility { Visible = 0, Invisible = 1, Invalid = 3 }
+    public enum Visibility { Visible = 0, Invalid = 3 }
 
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDetailLevel { Fine }
 
     public class Options
     {
@@ -98,8 +96,8 @@ namespace Autodesk.Revit.DB
 
     public class GeometryObject
     {
-        public Visibility Visibility { get; set; } = Visibility.Visible;
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+        public Visibility Visibility => Visibility.Visible;
+        public ElementId GraphicsStyleId => ElementId.InvalidElementId;
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>

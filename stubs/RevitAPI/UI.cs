@@ -8,7 +8,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Automatic, Manual, ReadOnly }
+    public enum TransactionMode { ReadOnly }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
@@ -98,8 +98,7 @@ namespace Autodesk.Revit.UI
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
-            PushButtonData data = (PushButtonData)itemData;
-            PushButton button = new PushButton(data.Name, data.Text, data.AssemblyName, data.ClassName);
+            PushButton button = new PushButton((PushButtonData)itemData);
             items.Add(button);
             return button;
         }
@@ -137,10 +136,10 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(string name, string itemText, string assemblyName, string className) : base(name, itemText)
+        internal PushButton(PushButtonData data) : base(data.Name, data.Text)
         {
-            AssemblyName = assemblyName;
-            ClassName = className;
+            AssemblyName = data.AssemblyName;
+            ClassName = data.ClassName;
         }
 
         public string AssemblyName { get; }

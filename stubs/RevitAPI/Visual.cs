@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Visual
 {
-    public enum AssetPropertyType { Unknown, Double4, String, Properties, Asset }
+    public enum AssetPropertyType { Double4, String, Asset }
 
     public class AssetProperty
     {
