@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace RevitExporter
@@ -21,31 +22,17 @@ namespace RevitExporter
     {
         public bool IsDoubleSided { get; private set; }
         public IList<XYZ> Points { get; } = new List<XYZ>();
-        public IList<int> Indices { get; } = new List<int>();
+        public IList<int> Indices { get; }
         public IList<UV> UVs { get; }
 
         public RevitMeshSIMD(Transform transform, PolymeshTopology polymesh)
-            : this(transform, polymesh.GetPoints(), new List<int>(), null, polymesh.GetUVs())
+            : this(transform, polymesh.GetPoints(), polymesh.GetFacets().SelectMany(f => new[] { f.V1, f.V2, f.V3 }).ToList(), null, polymesh.GetUVs())
         {
-            foreach (PolymeshFacet facet in polymesh.GetFacets())
-            {
-                Indices.Add(facet.V1);
-                Indices.Add(facet.V2);
-                Indices.Add(facet.V3);
-            }
         }
 
         public RevitMeshSIMD(Transform transform, Mesh mesh)
-            : this(transform, mesh.Vertices, new List<int>(), null, null)
+            : this(transform, mesh.Vertices, Enumerable.Range(0, 3 * mesh.NumTriangles).Select(i => (int)mesh.get_Triangle(i / 3).get_Index(i % 3)).ToList(), null, null)
         {
-            for (int i = 0; i < mesh.NumTriangles; ++i)
-            {
-                MeshTriangle triangle = mesh.get_Triangle(i);
-                for (int corner = 0; corner < 3; ++corner)
-                {
-                    Indices.Add((int)triangle.get_Index(corner));
-                }
-            }
         }
 
         // The normals are not kept: the model file takes them from the triangles' winding.
@@ -55,10 +42,7 @@ namespace RevitExporter
             {
                 Points.Add(transform.OfPoint(point));
             }
-            foreach (int index in indices)
-            {
-                Indices.Add(index);
-            }
+            Indices = new List<int>(indices);
             UVs = uvs ?? new List<UV>();
         }
 
