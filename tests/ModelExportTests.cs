@@ -55,6 +55,24 @@ namespace RevitExporter.Tests
         }
 
         [Fact]
+        public void LinkedElementIsWrittenOnceAndMovedByTheLink()
+        {
+            Document document = Models.NewProject();
+            Models.AddElement(document, "Wall", -2000011, Models.Square(new Material(document, "Concrete", new Color(200, 200, 200)).Id, XYZ.Zero));
+            Document annex = new Document(Path.Combine(Path.GetDirectoryName(document.PathName), "annex.rvt"));
+            Models.AddElement(annex, "Annex wall", -2000011, Models.Square(new Material(annex, "Concrete", new Color(200, 200, 200)).Id, XYZ.Zero));
+            new RevitLinkInstance(document, annex, Transform.CreateTranslation(new XYZ(0, 100, 0)));
+
+            string message;
+            Assert.Equal(Result.Succeeded, Models.Click(document, typeof(ExportModelCommand), out message));
+
+            XDocument model = XDocument.Load(Models.ModelPath(document));
+            List<XElement> nodes = model.Descendants(Collada + "node").Where(node => node.Element(Collada + "extra") != null).ToList();
+            Assert.Equal(new[] { "Wall", "Annex wall" }, nodes.Select(node => (string)node.Attribute("name")));
+            Assert.Equal(new[] { 0.0, 100, 0 }, Models.Floats(Models.GeometryOf(model, nodes[1]), "-positions").Take(3));
+        }
+
+        [Fact]
         public void SkipInteriorDetailsLeavesInteriorElementsOut()
         {
             Document document = Models.NewProject();

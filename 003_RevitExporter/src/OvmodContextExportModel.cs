@@ -104,6 +104,8 @@ namespace RevitExporter
             ElementNode node = new ElementNode { Id = ++lastNodeId, Name = GetElementFamilyName(m_Element), Workset = workset, Meshes = m_CurElelentMesh };
             GetElementProperty(m_Element, node.Id);
             elementNodes.Add(node);
+            // Taken once: a link ends after its elements, and adds no node of its own.
+            m_Element = null;
         }
 
         // Adds a mesh to the current element's list for the current material.
