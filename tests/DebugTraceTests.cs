@@ -30,7 +30,7 @@ namespace RevitExporter.Tests
         {
             Document document = Models.NewProject();
             Models.AddElement(document, "Wall", -2000011, Models.Square(ElementId.InvalidElementId, XYZ.Zero));
-            OptionsExporter options = new OptionsExporter { FilePath = Path.ChangeExtension(document.PathName, ".dae") };
+            OptionsExporter options = new OptionsExporter { FilePath = Models.ModelPath(document) };
             Models.Start();
             ExportContextExport context = new ExportContextExport(document, options, null);
 

@@ -66,7 +66,7 @@ namespace RevitExporter.Tests
         public static XDocument Export(Document document, OptionsExporter options)
         {
             Start();
-            options.FilePath = Path.ChangeExtension(document.PathName, ".dae");
+            options.FilePath = ModelPath(document);
             Assert.Equal(Result.Succeeded, new ExportModelCommand().Export(document, (View3D)document.ActiveView, options));
             return XDocument.Load(options.FilePath);
         }
