@@ -44,7 +44,7 @@ namespace RevitExporter.Tests
             XDocument model = XDocument.Load(Models.ModelPath(document));
             Dictionary<string, XElement> nodes = Models.ElementNodes(model);
             Assert.Equal(new[] { "Basic Wall", "Desk" }, nodes.Keys);
-            Assert.Contains("\"Width\":\"5' 0\"\",\n \"Comments\":\"by the window\"", nodes["Desk"].Element(Collada + "extra").Value);
+            Assert.Contains("\"Width\":\"5' 0\\\"\",\n \"Comments\":\"by the window\"", nodes["Desk"].Element(Collada + "extra").Value);
             // (0,0,0) in the desk is (10,0,0) in the project, turned a quarter about Z and moved by (100,50,0).
             double[] positions = Models.Floats(Models.GeometryOf(model, nodes["Desk"]), "-positions");
             Assert.Equal(new[] { 100.0, 60, 0 }, positions.Take(3).Select(v => Math.Round(v, 9)));

@@ -984,9 +984,8 @@ namespace RevitExporter
                         }
 
                         bFirst = false;
-                        // Names and values are written without escaping, so a quote in either one
-                        // ends up in the output as it is.
-                        strProperty.AppendFormat(" \"{0}\":\"{1}\"", strCoed, strValue);
+                        // A backslash or a quote in a name or a value is escaped with a backslash.
+                        strProperty.AppendFormat(" \"{0}\":\"{1}\"", EscapeProperty(strCoed), EscapeProperty(strValue));
                     }
                 }
             }
@@ -996,6 +995,11 @@ namespace RevitExporter
             m_eleProperty.Add(idNode, strProperty.ToString());
 
 
+        }
+
+        static string EscapeProperty(string text)
+        {
+            return text?.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         public string GetElementFamilyName(Element element)
