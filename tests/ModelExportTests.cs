@@ -151,6 +151,8 @@ namespace RevitExporter.Tests
         // Presses Cancel in the progress dialog as the first element begins.
         class CancelledExport : OvmodContextExport
         {
+            public ApartmentState DialogApartment;
+
             public unsafe CancelledExport(Document document, OptionsExporter options) : base(document, options, null) { }
 
             public override RenderNodeAction OnElementBegin(ElementId elementId)
@@ -161,6 +163,7 @@ namespace RevitExporter.Tests
                 {
                     Thread.Sleep(10);
                 }
+                DialogApartment = (ApartmentState)progress.Invoke(new Func<ApartmentState>(() => Thread.CurrentThread.GetApartmentState()));
                 progress.Invoke(new Action(progress.buttonCancel.PerformClick));
                 return base.OnElementBegin(elementId);
             }
@@ -179,6 +182,7 @@ namespace RevitExporter.Tests
             new CustomExporter(document, context).Export((View3D)document.ActiveView);
 
             Assert.True(context.m_bCanceled);
+            Assert.Equal(ApartmentState.STA, context.DialogApartment);
             Assert.Equal(1, Module1.kk);
             Assert.False(File.Exists(Models.ModelPath(document)));
         }

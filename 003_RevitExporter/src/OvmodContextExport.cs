@@ -756,9 +756,12 @@ namespace RevitExporter
             // Module1.kk is reset here so each export starts from zero.
             Module1.kk = 0;
 
-            // The progress dialog runs modally on its own thread so the export is not blocked.
+            // The progress dialog runs modally on its own STA thread so the export is not blocked.
+            // The elements are counted here: the Revit API may be called on Revit's thread only.
             // dlgProgress is assigned only once that thread has built the form.
-            Thread otabThread = new Thread(new ThreadStart(ShowFormProgress));
+            int i = (new FilteredElementCollector(mainDocument)).GetElementCount();
+            Thread otabThread = new Thread(() => ShowFormProgress(i));
+            otabThread.SetApartmentState(ApartmentState.STA);
             otabThread.Start();
 
             return GetWorkset();
@@ -1036,9 +1039,8 @@ namespace RevitExporter
             return value;
         }
 
-        public void ShowFormProgress()
+        public void ShowFormProgress(int i)
         {
-            int i = (new FilteredElementCollector(mainDocument)).GetElementCount();
             dlgProgress = new MyFormProgress(i);
             dlgProgress.ShowDialog();
         }
