@@ -73,6 +73,19 @@ namespace RevitExporter.Tests
         }
 
         [Fact]
+        public void MeshWithoutMaterialStaysWithItsElementUnderTheDefaultMaterial()
+        {
+            Document document = Models.NewProject();
+            Models.AddElement(document, "Wall", -2000011, Models.Square(new Material(document, "Concrete", new Color(200, 200, 200)).Id, XYZ.Zero));
+            Models.AddElement(document, "Floor", -2000032, Models.Square(ElementId.InvalidElementId, XYZ.BasisZ));
+
+            XDocument model = Models.Export(document, new OptionsExporter());
+
+            Assert.Equal(new[] { "Wall", "Floor" }, Models.ElementNodes(model).Keys);
+            Assert.Equal(new[] { "Concrete", "Default" }, model.Descendants(Collada + "material").Select(m => (string)m.Attribute("name")));
+        }
+
+        [Fact]
         public void SkipInteriorDetailsLeavesInteriorElementsOut()
         {
             Document document = Models.NewProject();

@@ -98,10 +98,9 @@ namespace RevitExporter
 
         ulong GetElementUID(ElementId eId)
         {
-            ulong elementId = (ulong)eId.IntegerValue;
-            // The ID is cast straight to ulong and not masked. A negative IntegerValue
-            // sign-extends and fills the top 32 bits, which hides the document part. ExportSolid
-            // masks the low 32 bits for this reason.
+            // Masked to the low 32 bits, as in ExportSolid, so that a negative ID (-1, no
+            // material) keeps the document part.
+            ulong elementId = (ulong)eId.IntegerValue & 0x00000000ffffffff;
             return (currentDocumentUID | elementId);
         }
 
@@ -869,29 +868,25 @@ namespace RevitExporter
         {
             try
             {
-                // An invalid material ID of -1 is skipped, and m_CurPolymeshList keeps pointing at
-                // the previous material's list.
-                if (materialNode.MaterialId.IntegerValue != -1)
+                // An invalid material ID of -1 (no material) gets the default material.
+                ulong materialUID = GetElementUID(materialNode.MaterialId);
+                if (currentMaterialUID != materialUID)
                 {
-                    ulong materialUID = GetElementUID(materialNode.MaterialId);
-                    if (currentMaterialUID != materialUID)
-                    {
-                        ulong midUpdate = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
-                        currentMaterialUID = midUpdate;
-                    }
-                    // Meshes are grouped by material UID for the current element. m_CurElelentMesh
-                    // has to be set before any material arrives, or this throws and the error is
-                    // shown.
-                    if (m_CurElelentMesh.ContainsKey(materialUID))
-                    {
-                        m_CurPolymeshList = m_CurElelentMesh[materialUID];
-                    }
-                    else
-                    {
-                        List<IRevitMesh> currentMeshes = new List<IRevitMesh>();
-                        m_CurPolymeshList = currentMeshes;
-                        m_CurElelentMesh.Add(materialUID, currentMeshes);
-                    }
+                    ulong midUpdate = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
+                    currentMaterialUID = midUpdate;
+                }
+                // Meshes are grouped by material UID for the current element. m_CurElelentMesh
+                // has to be set before any material arrives, or this throws and the error is
+                // shown.
+                if (m_CurElelentMesh.ContainsKey(materialUID))
+                {
+                    m_CurPolymeshList = m_CurElelentMesh[materialUID];
+                }
+                else
+                {
+                    List<IRevitMesh> currentMeshes = new List<IRevitMesh>();
+                    m_CurPolymeshList = currentMeshes;
+                    m_CurElelentMesh.Add(materialUID, currentMeshes);
                 }
             }
 
