@@ -30,19 +30,26 @@ namespace RevitExporter.Tests
         {
             Document document = Models.NewProject();
             Models.AddElement(document, "Wall", -2000011, Models.Square(ElementId.InvalidElementId, XYZ.Zero));
-            OptionsExporter options = new OptionsExporter { FilePath = Models.ModelPath(document) };
+            Models.AddElement(document, "Beam", (int)BuiltInCategory.OST_StructuralFraming, Models.Square(ElementId.InvalidElementId, XYZ.BasisZ));
+            OptionsExporter options = new OptionsExporter { FilePath = Models.ModelPath(document), OptimizeSolids = true };
             Models.Start();
             ExportContextExport context = new ExportContextExport(document, options, null);
 
             new CustomExporter(document, context).Export((View3D)document.ActiveView);
+            // The solids pass takes the beam's faces from its solid.
+            ExportContextExport solids = new ExportContextExport(document, options, null) { IsSolidsPass = true };
+            new CustomExporter(document, solids).Export((View3D)document.ActiveView);
 
             BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
-            IDictionary meshes = (IDictionary)typeof(ExportContextExport).GetField("materialIdToMeshes", field).GetValue(context);
-            ulong materialUID = meshes.Keys.Cast<ulong>().Single();
-            Assert.Equal(0xffffffffUL, materialUID & 0xffffffffUL);
-            Assert.Single((IList)meshes[materialUID]);
-            RevitMaterialManager manager = (RevitMaterialManager)typeof(ExportContextExport).GetField("materialManager", field).GetValue(context);
-            Assert.Equal("Default", manager.GetMaterial(materialUID).Name);
+            foreach (ExportContextExport pass in new[] { context, solids })
+            {
+                IDictionary meshes = (IDictionary)typeof(ExportContextExport).GetField("materialIdToMeshes", field).GetValue(pass);
+                ulong materialUID = meshes.Keys.Cast<ulong>().Single();
+                Assert.Equal(0xffffffffUL, materialUID & 0xffffffffUL);
+                Assert.Single((IList)meshes[materialUID]);
+                RevitMaterialManager manager = (RevitMaterialManager)typeof(ExportContextExport).GetField("materialManager", field).GetValue(pass);
+                Assert.Equal("Default", manager.GetMaterial(materialUID).Name);
+            }
         }
     }
 }
