@@ -36,6 +36,8 @@ namespace RevitExporter
 		private ulong currentMaterialUID = ulong.MaxValue;
 		
 		private bool isElementDoubleSided = false;
+		// The current element's own flag, from its category; an instance's end returns to it.
+		private bool isCategoryDoubleSided = false;
 
 		private Dictionary<ulong, IList<IRevitMesh>> materialIdToMeshes = new Dictionary<ulong, IList<IRevitMesh>>();		
 		private IList<IRevitMesh> currentMeshes = null;
@@ -761,7 +763,7 @@ namespace RevitExporter
 		public virtual void OnInstanceEnd(InstanceNode node)
 		{
 			Autodesk.Revit.DB.Transform value = transformationStack.Pop();
-			isElementDoubleSided = false;
+			isElementDoubleSided = isCategoryDoubleSided;
 			if (hasGeometry)
 			{
 				// Node ids start at 1 and go up only for instances with geometry, so ids are dense
@@ -798,6 +800,7 @@ namespace RevitExporter
 					return RenderNodeAction.Skip;
 				}
 				isElementDoubleSided = IsElementInDoubleSidedCategory(element);
+				isCategoryDoubleSided = isElementDoubleSided;
 				bool isStructural = IsElementStructural(element);
 				// In the solids pass only structural elements and links are visited; links go on
 				// so structural elements inside them are reached.

@@ -815,7 +815,8 @@ namespace RevitExporter
 
             Element ele = documentStack.Peek().GetElement(mElementId);
                 // The symbol is looked up in the document currently on top of the stack. CAD link
-                // instances are exported double sided until OnInstanceEnd clears the flag.
+                // instances are exported double sided until OnInstanceEnd gives the flag back to
+                // the element's category.
                 if ((ele != null) && (ele.GetType().Name == "CADLinkType"))
                 {
                     isElementDoubleSided = true;
@@ -837,7 +838,7 @@ namespace RevitExporter
         public virtual void OnInstanceEnd(InstanceNode node)
         {
             Transform tr = transformationStack.Pop();
-            isElementDoubleSided = false;
+            isElementDoubleSided = (null != m_Element) && IsElementInDoubleSidedCategory(m_Element);
             if (hasGeometry)
             {
                 // Node IDs start at 1 and increase once for each instance that has geometry. The
