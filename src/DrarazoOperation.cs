@@ -2,7 +2,7 @@ using DrarazoCLI;
 
 internal class DrarazoOperation
 {
-    private DrarazoWndCLI oform;
+    private DrarazoWndCLI drarazoWnd;
 
     private CDrarazoApiCLI drarazoApi;
 
@@ -10,7 +10,7 @@ internal class DrarazoOperation
 
     private DrarazoOperation()
     {
-        oform = new DrarazoWndCLI();
+        drarazoWnd = new DrarazoWndCLI();
         // Reads the static once at construction; a later assignment to g_drarazoCli does not reach
         // drarazoApi.
         drarazoApi = DrarazoWndCLI.g_drarazoCli;

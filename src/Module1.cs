@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 internal static unsafe class Module1
 {
     // The elements begun in the running export; the progress dialog follows it.
-    public static int kk;
+    public static int nElementsBegun;
 
     [DllImport("user32.dll")]
     public static extern int DestroyWindow(HWND__* hWnd);

@@ -30,9 +30,9 @@ namespace RevitExporter.Tests
             AssetPropertyDoubleArray4d diffuse = new AssetPropertyDoubleArray4d("generic_diffuse", 0.5, 1.0, 0.2, 1);
             Asset asset = new Asset("Brick", new AssetPropertyString("description", "brick"), diffuse);
 
-            Assert.Same(diffuse, MulitVerFunc.FindAssetByName(asset, "generic_diffuse"));
-            Assert.Same(diffuse, MulitVerFunc.FindAssetByName(asset, 1));
-            Color color = MulitVerFunc.GetColorByAsset(diffuse);
+            Assert.Same(diffuse, MultiVerFunc.FindAssetByName(asset, "generic_diffuse"));
+            Assert.Same(diffuse, MultiVerFunc.FindAssetByIndex(asset, 1));
+            Color color = MultiVerFunc.GetColorByAsset(diffuse);
             Assert.Equal(new byte[] { 127, 255, 51 }, new[] { color.Red, color.Green, color.Blue });
         }
 
@@ -42,7 +42,7 @@ namespace RevitExporter.Tests
             Document document = Models.NewProject();
             document.ActiveProjectLocation.SetProjectPosition(XYZ.Zero, new ProjectPosition(10, 20, 3, 0.5));
 
-            ProjectPosition position = MulitVerFunc.GetProjectPosition(document);
+            ProjectPosition position = MultiVerFunc.GetProjectPosition(document);
 
             Assert.Equal(new[] { 10, 20, 3, 0.5 }, new[] { position.EastWest, position.NorthSouth, position.Elevation, position.Angle });
         }

@@ -196,7 +196,7 @@ namespace RevitExporter.Tests
 
             Assert.True(context.m_bCanceled);
             Assert.Equal(ApartmentState.STA, context.DialogApartment);
-            Assert.Equal(1, Module1.kk);
+            Assert.Equal(1, Module1.nElementsBegun);
             Assert.False(File.Exists(Models.ModelPath(document)));
         }
 

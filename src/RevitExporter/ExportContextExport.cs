@@ -192,7 +192,7 @@ namespace RevitExporter
 					MyException.ShowException(ex);
 				}
 			}
-			ProjectPosition projectPosition = MulitVerFunc.GetProjectPosition(mainDocument);
+			ProjectPosition projectPosition = MultiVerFunc.GetProjectPosition(mainDocument);
 			double angle = projectPosition.Angle;
 			double elevation = projectPosition.Elevation;
 			double northSouth = projectPosition.NorthSouth;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace RevitExporter
 {
-    // The export's progress: a bar up to the number of elements that follows Module1.kk, and Cancel.
+    // The export's progress: a bar up to the number of elements that follows Module1.nElementsBegun, and Cancel.
     class MyFormProgress : Form
     {
         // Set by Cancel; the export reads it before each element.
@@ -38,7 +38,7 @@ namespace RevitExporter
             timer.Interval = 100;
             timer.Tick += (sender, e) =>
             {
-                progressBar.Value = Math.Min(Module1.kk, progressBar.Maximum);
+                progressBar.Value = Math.Min(Module1.nElementsBegun, progressBar.Maximum);
                 if (m_bFinished)
                 {
                     timer.Stop();

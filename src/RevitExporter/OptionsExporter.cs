@@ -22,7 +22,7 @@ namespace RevitExporter
         public bool OptimizeSolids = false;
 
         // Leave parameters without a value out of the element properties.
-        public bool bInNoreNullValue = false;
+        public bool bIgnoreNullValue = false;
 
         public int GetSolidsLOD()
         {

@@ -53,7 +53,7 @@ namespace RevitExporter
         ulong nVertices = 0;
 
         // Current element mesh.
-        Dictionary<ulong, IList<IRevitMesh>> m_CurElelentMesh = null;
+        Dictionary<ulong, IList<IRevitMesh>> m_CurElementMesh = null;
         IList<IRevitMesh> m_CurPolymeshList = null;
 
         Dictionary<uint, string> m_Texture = null;
@@ -177,12 +177,12 @@ namespace RevitExporter
         private Transform GetProjectLocationTransform(int insertionPoint)
         {
             Transform ret = Transform.Identity;
-            IEnumerator importInstanceEnumerator = (new FilteredElementCollector(mainDocument)).OfClass(typeof(BasePoint)).GetEnumerator();
-            while (importInstanceEnumerator.MoveNext())
+            IEnumerator basePointEnumerator = (new FilteredElementCollector(mainDocument)).OfClass(typeof(BasePoint)).GetEnumerator();
+            while (basePointEnumerator.MoveNext())
             {
                 try
                 {
-                    BasePoint pb = importInstanceEnumerator.Current as BasePoint;
+                    BasePoint pb = basePointEnumerator.Current as BasePoint;
 
                     if (null != pb)
                     {
@@ -191,8 +191,8 @@ namespace RevitExporter
                         if (pb.IsShared == (insertionPoint == 0 ? false : true))
                         {
                             double angle = 0;
-                            Element project = (Element)importInstanceEnumerator.Current;
-                            Parameter a = (importInstanceEnumerator.Current as Element).get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
+                            Element project = (Element)basePointEnumerator.Current;
+                            Parameter a = (basePointEnumerator.Current as Element).get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
                             if (a != null)
                             {
                                 angle = a.AsDouble();
@@ -218,11 +218,11 @@ namespace RevitExporter
                 return ret;
             }
 
-            ProjectPosition previousPositionTransform = MulitVerFunc.GetProjectPosition(mainDocument); ;
-            double currentAngle = previousPositionTransform.Angle;
-            double currentElevation = previousPositionTransform.Elevation;
-            double currentNS = previousPositionTransform.NorthSouth;
-            double currentEW = previousPositionTransform.EastWest;
+            ProjectPosition projectPosition = MultiVerFunc.GetProjectPosition(mainDocument); ;
+            double currentAngle = projectPosition.Angle;
+            double currentElevation = projectPosition.Elevation;
+            double currentNS = projectPosition.NorthSouth;
+            double currentEW = projectPosition.EastWest;
 
             Transform tRotate = Transform.CreateRotation(XYZ.BasisZ, currentAngle);
             Transform tTranslate = Transform.CreateTranslation(new XYZ(currentEW, currentNS, currentElevation));
@@ -366,18 +366,18 @@ namespace RevitExporter
             {
                 GeometryElement geometryElement = element.get_Geometry(geometryOptions);
                 if (geometryElement == null) return false;
-                int decalCount = 0;
+                int arcCount = 0;
                 foreach (GeometryObject obj in geometryElement)
                 {
                     if (((object)obj).GetType().Name == "Arc")
                     {
-                        decalCount++;
+                        arcCount++;
                     }
                 }
 
                 // Exactly two Arc objects mark a decal as curved. Any other count, including none,
                 // is treated as flat. A geometry error also falls back to flat.
-                if (decalCount == 2) return true;
+                if (arcCount == 2) return true;
                 return false;
             }
             catch (Exception e)
@@ -752,16 +752,16 @@ namespace RevitExporter
 
             HasSolids = false;
             nSolids = 0;
-            // Module1.kk is reset here so each export starts from zero.
-            Module1.kk = 0;
+            // Module1.nElementsBegun is reset here so each export starts from zero.
+            Module1.nElementsBegun = 0;
 
             // The progress dialog runs modally on its own STA thread so the export is not blocked.
             // The elements are counted here: the Revit API may be called on Revit's thread only.
             // dlgProgress is assigned only once that thread has built the form.
-            int i = (new FilteredElementCollector(mainDocument)).GetElementCount();
-            Thread otabThread = new Thread(() => ShowFormProgress(i));
-            otabThread.SetApartmentState(ApartmentState.STA);
-            otabThread.Start();
+            int elementCount = (new FilteredElementCollector(mainDocument)).GetElementCount();
+            Thread progressThread = new Thread(() => ShowFormProgress(elementCount));
+            progressThread.SetApartmentState(ApartmentState.STA);
+            progressThread.Start();
 
             return GetWorkset();
         }
@@ -811,9 +811,9 @@ namespace RevitExporter
             try
             {
 
-                ElementId mElementId = node.GetSymbolGeometryId().SymbolId; // save element ID
+                ElementId symbolId = node.GetSymbolGeometryId().SymbolId; // save element ID
 
-            Element ele = documentStack.Peek().GetElement(mElementId);
+            Element ele = documentStack.Peek().GetElement(symbolId);
                 // The symbol is looked up in the document currently on top of the stack. CAD link
                 // instances are exported double sided until OnInstanceEnd gives the flag back to
                 // the element's category.
@@ -876,18 +876,18 @@ namespace RevitExporter
                     ulong midUpdate = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
                     currentMaterialUID = midUpdate;
                 }
-                // Meshes are grouped by material UID for the current element. m_CurElelentMesh
+                // Meshes are grouped by material UID for the current element. m_CurElementMesh
                 // has to be set before any material arrives, or this throws and the error is
                 // shown.
-                if (m_CurElelentMesh.ContainsKey(materialUID))
+                if (m_CurElementMesh.ContainsKey(materialUID))
                 {
-                    m_CurPolymeshList = m_CurElelentMesh[materialUID];
+                    m_CurPolymeshList = m_CurElementMesh[materialUID];
                 }
                 else
                 {
                     List<IRevitMesh> currentMeshes = new List<IRevitMesh>();
                     m_CurPolymeshList = currentMeshes;
-                    m_CurElelentMesh.Add(materialUID, currentMeshes);
+                    m_CurElementMesh.Add(materialUID, currentMeshes);
                 }
             }
 
@@ -937,40 +937,40 @@ namespace RevitExporter
 
         public void GetElementProperty(Element element ,uint idNode)
         {
-            IEnumerator importInstanceEnumerator = element.GetOrderedParameters().GetEnumerator();
+            IEnumerator parameterEnumerator = element.GetOrderedParameters().GetEnumerator();
             string strValue;
             StringBuilder strProperty = new StringBuilder(2048);
             strProperty.Append("<?welbebex_ct name=\"welbebex_shp\">{\r\n");
             bool bFirst = true;
             String strView;
-            while (importInstanceEnumerator.MoveNext())
+            while (parameterEnumerator.MoveNext())
             {
-                // When bInNoreNullValue is set, parameters without a value are left out. Otherwise
+                // When bIgnoreNullValue is set, parameters without a value are left out. Otherwise
                 // every parameter is written.
-                if ((!exportingOptions.bInNoreNullValue) || (((Parameter)importInstanceEnumerator.Current).HasValue))
+                if ((!exportingOptions.bIgnoreNullValue) || (((Parameter)parameterEnumerator.Current).HasValue))
                 {
-                    String strCoed = ((Parameter)importInstanceEnumerator.Current).Definition.Name;
+                    String strName = ((Parameter)parameterEnumerator.Current).Definition.Name;
                     strValue = null;
-                    if (((Parameter)importInstanceEnumerator.Current).StorageType == StorageType.Double)
+                    if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.Double)
                     {
-                        double d_Value = ((Parameter)importInstanceEnumerator.Current).AsDouble();
+                        double d_Value = ((Parameter)parameterEnumerator.Current).AsDouble();
                         strValue = d_Value.ToString();
                     }
-                    else if (((Parameter)importInstanceEnumerator.Current).StorageType == StorageType.Integer)
+                    else if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.Integer)
                     {
-                        int i_Value = ((Parameter)importInstanceEnumerator.Current).AsInteger();
+                        int i_Value = ((Parameter)parameterEnumerator.Current).AsInteger();
                         strValue = i_Value.ToString();
                     }
-                    else if (((Parameter)importInstanceEnumerator.Current).StorageType == StorageType.String)
+                    else if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.String)
                     {
-                        strValue = ((Parameter)importInstanceEnumerator.Current).AsString();
+                        strValue = ((Parameter)parameterEnumerator.Current).AsString();
                     }
 
-                    strView = ((Parameter)importInstanceEnumerator.Current).AsValueString();
+                    strView = ((Parameter)parameterEnumerator.Current).AsValueString();
                     // The display string from AsValueString takes priority over the raw stored
                     // value. ElementId parameters have no raw branch, so only their display string
                     // can appear.
-                    if ((!exportingOptions.bInNoreNullValue) || (strView != null) || (strValue != null))
+                    if ((!exportingOptions.bIgnoreNullValue) || (strView != null) || (strValue != null))
                     {
                         if (strView != null)
                         {
@@ -984,7 +984,7 @@ namespace RevitExporter
 
                         bFirst = false;
                         // A backslash or a quote in a name or a value is escaped with a backslash.
-                        strProperty.AppendFormat(" \"{0}\":\"{1}\"", EscapeProperty(strCoed), EscapeProperty(strValue));
+                        strProperty.AppendFormat(" \"{0}\":\"{1}\"", EscapeProperty(strName), EscapeProperty(strValue));
                     }
                 }
             }
@@ -1035,9 +1035,9 @@ namespace RevitExporter
             return value;
         }
 
-        public void ShowFormProgress(int i)
+        public void ShowFormProgress(int elementCount)
         {
-            dlgProgress = new MyFormProgress(i);
+            dlgProgress = new MyFormProgress(elementCount);
             dlgProgress.ShowDialog();
         }
 

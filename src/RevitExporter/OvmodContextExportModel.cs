@@ -44,9 +44,9 @@ namespace RevitExporter
 
         public virtual RenderNodeAction OnElementBegin(ElementId elementId)
         {
-            ++Module1.kk;
+            ++Module1.nElementsBegun;
             m_Element = documentStack.Peek().GetElement(elementId);
-            m_CurElelentMesh = new Dictionary<ulong, IList<IRevitMesh>>();
+            m_CurElementMesh = new Dictionary<ulong, IList<IRevitMesh>>();
             if (m_Element != null)
             {
                 if (exportingOptions.SkipInteriorDetails && IsElementInInteriorCategory(m_Element))
@@ -92,7 +92,7 @@ namespace RevitExporter
         // An element that produced meshes becomes a node of the model.
         public virtual void OnElementEnd(ElementId elementId)
         {
-            if (null == m_Element || 0 == m_CurElelentMesh.Count)
+            if (null == m_Element || 0 == m_CurElementMesh.Count)
             {
                 return;
             }
@@ -101,7 +101,7 @@ namespace RevitExporter
             {
                 workset = -1;
             }
-            ElementNode node = new ElementNode { Id = ++lastNodeId, Name = GetElementFamilyName(m_Element), Workset = workset, Meshes = m_CurElelentMesh };
+            ElementNode node = new ElementNode { Id = ++lastNodeId, Name = GetElementFamilyName(m_Element), Workset = workset, Meshes = m_CurElementMesh };
             GetElementProperty(m_Element, node.Id);
             elementNodes.Add(node);
             // Taken once: a link ends after its elements, and adds no node of its own.
@@ -112,10 +112,10 @@ namespace RevitExporter
         private void AddCurrentMesh(IRevitMesh mesh)
         {
             IList<IRevitMesh> meshes;
-            if (!m_CurElelentMesh.TryGetValue(currentMaterialUID, out meshes))
+            if (!m_CurElementMesh.TryGetValue(currentMaterialUID, out meshes))
             {
                 meshes = new List<IRevitMesh>();
-                m_CurElelentMesh.Add(currentMaterialUID, meshes);
+                m_CurElementMesh.Add(currentMaterialUID, meshes);
             }
             meshes.Add(mesh);
         }

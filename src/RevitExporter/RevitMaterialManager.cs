@@ -125,18 +125,18 @@ namespace RevitExporter
         // The colour and the image of the appearance's generic diffuse, where it has them.
         private void ReadAppearance(MaterialInfo info, Asset appearance)
         {
-            AssetProperty diffuse = null == appearance ? null : MulitVerFunc.FindAssetByName(appearance, "generic_diffuse");
+            AssetProperty diffuse = null == appearance ? null : MultiVerFunc.FindAssetByName(appearance, "generic_diffuse");
             if (null == diffuse)
             {
                 return;
             }
-            if (diffuse.Type == MulitVerFunc.GetAssetPropertyType())
+            if (diffuse.Type == MultiVerFunc.GetAssetPropertyType())
             {
-                info.Color = MulitVerFunc.GetColorByAsset((AssetPropertyDoubleArray4d)diffuse);
+                info.Color = MultiVerFunc.GetColorByAsset((AssetPropertyDoubleArray4d)diffuse);
             }
             if (diffuse.NumberOfConnectedProperties > 0)
             {
-                AssetPropertyString bitmap = MulitVerFunc.FindAssetByName((Asset)diffuse.GetConnectedProperty(0), "unifiedbitmap_Bitmap") as AssetPropertyString;
+                AssetPropertyString bitmap = MultiVerFunc.FindAssetByName((Asset)diffuse.GetConnectedProperty(0), "unifiedbitmap_Bitmap") as AssetPropertyString;
                 SetTexture(info, bitmap?.Value);
             }
         }

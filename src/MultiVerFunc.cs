@@ -6,7 +6,7 @@ using Autodesk.Revit.UI;
 using System.IO;
 using System.Collections;
 
-class MulitVerFunc
+class MultiVerFunc
 {
     #region 获取初始文件夹
     public static string GetRevitInitPath(UIControlledApplication revitApp)
@@ -19,7 +19,7 @@ class MulitVerFunc
     #endregion
 
     #region 获取工程文档中的属性集
-    public static IList<Autodesk.Revit.DB.Visual.Asset> GetDocAsserts(Document document)
+    public static IList<Autodesk.Revit.DB.Visual.Asset> GetDocAssets(Document document)
         {    
            
 
@@ -44,10 +44,9 @@ class MulitVerFunc
         }
     #endregion
 
-    public static AssetProperty FindAssetByName(Asset asset,int index)
+    public static AssetProperty FindAssetByIndex(Asset asset,int index)
     {
-        // Asset derives from AssetProperties, so the indexer reads a property by position despite
-        // the overload's name.
+        // Asset derives from AssetProperties, so the indexer reads a property by position.
         return ((AssetProperties)asset)[index];
     }
 
