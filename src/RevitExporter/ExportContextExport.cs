@@ -1,24 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Diagnostics;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using System.Text;
-using System.Runtime.CompilerServices;
-using Autodesk.Revit.UI;
-using System.Runtime.InteropServices;
-using System.Resources;
 using System.IO;
 
 namespace RevitExporter
 {
 	internal class ExportContextExport: IExportContext
 	{
-	private OptionsExporter exportingOptions = null;
+		private OptionsExporter exportingOptions = null;
 		private Options geometryOptions = null;
 		private Document mainDocument = null;
-		private Stack<Autodesk.Revit.DB.Transform> transformationStack = new Stack<Autodesk.Revit.DB.Transform>();
+		private Stack<Transform> transformationStack = new Stack<Transform>();
 
 		private Stack<Document> documentStack = new Stack<Document>();
 
@@ -28,7 +23,7 @@ namespace RevitExporter
 
 		private int modelNodeId = 0;
 
-		private Dictionary<int, Autodesk.Revit.DB.Transform> modelNodes = new Dictionary<int, Autodesk.Revit.DB.Transform>();
+		private Dictionary<int, Transform> modelNodes = new Dictionary<int, Transform>();
 
 		private RevitMaterialManager materialManager = null;
 
@@ -76,9 +71,8 @@ namespace RevitExporter
 			// the same material append to it.
 			if (!materialIdToMeshes.TryGetValue(materialUID, out currentMeshes))
 			{
-				List<IRevitMesh> list = new List<IRevitMesh>(100);
-				currentMeshes = list;
-				materialIdToMeshes.Add(currentMaterialUID, list);
+				currentMeshes = new List<IRevitMesh>(100);
+				materialIdToMeshes.Add(currentMaterialUID, currentMeshes);
 			}
 		}
 
@@ -87,54 +81,47 @@ namespace RevitExporter
 			// Masked to the low 32 bits, so a negative id (-1, no material) keeps the document part of
 			// the key.
 			ulong elementId = (ulong)eId.IntegerValue & 0x00000000ffffffff;
-			ulong documentUID = this.currentDocumentUID;
-			return documentUID | elementId;
+			return currentDocumentUID | elementId;
 		}
 
 		private void MakeTexturePathsRelative(List<MaterialInfo> usedMaterials)
 		{
-			int num = 0;
-			if (0 < usedMaterials.Count)
+			for (int i = 0; i < usedMaterials.Count; i++)
 			{
-				do
+				MaterialInfo materialInfo = usedMaterials[i];
+				if (materialInfo.ColorTexture.strPath != "")
 				{
-					MaterialInfo materialInfo = usedMaterials[num];
-					if (materialInfo.ColorTexture.strPath != "")
-					{
-						materialInfo.ColorTexture.strPath = "textures\\" + RevitMaterialManager.CleanPath(Path.GetFileName(materialInfo.ColorTexture.strPath), exportingOptions.UnicodeSupport);
-					}
-					num = num + 1;
+					materialInfo.ColorTexture.strPath = "textures\\" + RevitMaterialManager.CleanPath(Path.GetFileName(materialInfo.ColorTexture.strPath), exportingOptions.UnicodeSupport);
 				}
-				while (num < usedMaterials.Count);
 			}
 		}
 
 		private void CollectTextures(List<MaterialInfo> usedMaterials)
 		{
-			Dictionary<string, int> dictionary = new Dictionary<string, int>();
-			bool flag = true;
-			for (int num = 0; num < usedMaterials.Count; num += 1)
+			Dictionary<string, int> copiedPaths = new Dictionary<string, int>();
+			bool createDirectory = true;
+			for (int i = 0; i < usedMaterials.Count; i++)
 			{
-				string strPath = usedMaterials[num].ColorTexture.strPath;
-				string path = Path.GetDirectoryName(exportingOptions.FilePath) + Path.DirectorySeparatorChar + "textures";
-				if (flag)
+				string strPath = usedMaterials[i].ColorTexture.strPath;
+				string directory = Path.GetDirectoryName(exportingOptions.FilePath) + Path.DirectorySeparatorChar + "textures";
+				if (createDirectory)
 				{
-					flag = false;
+					createDirectory = false;
 					try
 					{
-						Directory.CreateDirectory(path);
+						Directory.CreateDirectory(directory);
 					}
 					catch (Exception ex)
 					{
 						MyException.ShowException(ex);
 					}
 				}
-				if (!dictionary.ContainsKey(strPath) && strPath != "")
+				if (!copiedPaths.ContainsKey(strPath) && strPath != "")
 				{
-					dictionary.Add(usedMaterials[num].ColorTexture.strPath, num);
-					if (!(strPath == ""))
+					copiedPaths.Add(usedMaterials[i].ColorTexture.strPath, i);
+					if (strPath != "")
 					{
-						string fileName = path + Path.DirectorySeparatorChar + RevitMaterialManager.CleanPath(Path.GetFileName(strPath), exportingOptions.UnicodeSupport);
+						string fileName = directory + Path.DirectorySeparatorChar + RevitMaterialManager.CleanPath(Path.GetFileName(strPath), exportingOptions.UnicodeSupport);
 						if (!File.Exists(fileName))
 						{
 							try
@@ -151,9 +138,9 @@ namespace RevitExporter
 			}
 		}
 
-		private Autodesk.Revit.DB.Transform GetProjectLocationTransform(int insertionPoint)
+		private Transform GetProjectLocationTransform(int insertionPoint)
 		{
-			Autodesk.Revit.DB.Transform transform = Autodesk.Revit.DB.Transform.Identity;
+			Transform transform = Transform.Identity;
 			IEnumerator<Element> enumerator = new FilteredElementCollector(mainDocument).OfClass(typeof(BasePoint)).GetEnumerator();
 			while (enumerator.MoveNext())
 			{
@@ -161,29 +148,19 @@ namespace RevitExporter
 				{
 					if (enumerator.Current is BasePoint basePoint)
 					{
-						int isShared = (basePoint.IsShared ? 1 : 0);
-						int num;
 						// An InsertionPoint of 0 picks the project base point (IsShared false);
 						// any other value picks the survey point.
-						if (insertionPoint == 0)
+						if (basePoint.IsShared == (insertionPoint != 0))
 						{
-							num = 0;
-						}
-						else
-						{
-							num = 1;
-						}
-						if (isShared == num)
-						{
-							double num3 = 0.0;
-							Parameter parameter = enumerator.Current.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
+							double northAngle = 0.0;
+							Parameter parameter = basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
 							if (parameter != null)
 							{
-								num3 = parameter.AsDouble();
+								northAngle = parameter.AsDouble();
 							}
 							// The north angle is negated so that inverting this transform later
 							// rotates back by the stored angle.
-							transform = GetTransformFromLocation(basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(), 0.0 - num3);
+							transform = GetTransformFromLocation(basePoint.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble(), basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble(), 0.0 - northAngle);
 						}
 					}
 				}
@@ -197,29 +174,24 @@ namespace RevitExporter
 			double elevation = projectPosition.Elevation;
 			double northSouth = projectPosition.NorthSouth;
 			double eastWest = projectPosition.EastWest;
-			Autodesk.Revit.DB.Transform transform2 = Autodesk.Revit.DB.Transform.CreateRotation(XYZ.BasisZ, angle);
-			Autodesk.Revit.DB.Transform transform3 = Autodesk.Revit.DB.Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * transform2;
+			Transform rotation = Transform.CreateRotation(XYZ.BasisZ, angle);
+			Transform position = Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * rotation;
 			// The base point transform is undone first, then the project position is applied:
 			// rotation about Z, then translation by east-west, north-south and elevation.
-			return transform.Inverse * transform3;
+			return transform.Inverse * position;
 		}
 
-		private Autodesk.Revit.DB.Transform GetTransformFromLocation(double eastWest, double northSouth, double elevation, double northAngle)
+		private Transform GetTransformFromLocation(double eastWest, double northSouth, double elevation, double northAngle)
 		{
-			Autodesk.Revit.DB.Transform transform = Autodesk.Revit.DB.Transform.CreateRotation(XYZ.BasisZ, northAngle);
-			return Autodesk.Revit.DB.Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * transform;
+			Transform rotation = Transform.CreateRotation(XYZ.BasisZ, northAngle);
+			return Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation)) * rotation;
 		}
 
 		private void ExportSolids(Element element)
 		{
-			IEnumerator<GeometryObject> enumerator = element.get_Geometry(geometryOptions).GetEnumerator();
-			if (enumerator.MoveNext())
+			foreach (GeometryObject geometryObject in element.get_Geometry(geometryOptions))
 			{
-				do
-				{
-					ExportGeometryObject(enumerator.Current);
-				}
-				while (enumerator.MoveNext());
+				ExportGeometryObject(geometryObject);
 			}
 		}
 
@@ -236,14 +208,9 @@ namespace RevitExporter
 					GeometryElement symbolGeometry = geometryInstance.GetSymbolGeometry();
 					if (symbolGeometry != null)
 					{
-						IEnumerator<GeometryObject> enumerator = symbolGeometry.GetEnumerator();
-						if (enumerator.MoveNext())
+						foreach (GeometryObject symbolObject in symbolGeometry)
 						{
-							do
-							{
-								ExportGeometryObject(enumerator.Current);
-							}
-							while (enumerator.MoveNext());
+							ExportGeometryObject(symbolObject);
 						}
 					}
 					transformationStack.Pop();
@@ -261,68 +228,50 @@ namespace RevitExporter
 
 		private void ExportSolid(Solid solid)
 		{
-			int num = 0;
-			while (true)
+			for (int i = 0; i < solid.Faces.Size; i++)
 			{
-				if (num < solid.Faces.Size)
+				Face face = solid.Faces[i];
+				if (face != null)
 				{
-					Face face = solid.Faces[num];
-					if (face != null)
+					// Triangulate takes a detail value in the 0 to 1 range; the level of
+					// detail is scaled down by the shared divider to get into it.
+					double factor = exportingOptions.LevelOfDetail / OptionsGlobal.ManualTessellatorDivider;
+					Mesh mesh = face.Triangulate(factor);
+					// Invalid meshes are excluded; meshes with any other visibility are kept.
+					if (mesh != null && mesh.Visibility != Visibility.Invalid)
 					{
-						double levelOfDetail = exportingOptions.LevelOfDetail;
-						// Triangulate takes a detail value in the 0 to 1 range; the level of
-						// detail is scaled down by the shared divider to get into it.
-						double num2 = levelOfDetail / OptionsGlobal.ManualTessellatorDivider;
-						Autodesk.Revit.DB.Mesh mesh = face.Triangulate(num2);
-						// Visibility value 3 is excluded; meshes with any other visibility are
-						// kept.
-						if (mesh != null && (int)mesh.Visibility != 3)
+						ulong materialId = (ulong)face.MaterialElementId.IntegerValue & 0x00000000ffffffff;
+						// Face materials use the same document-plus-id key as OnMaterial, so
+						// solids and polymeshes with one material share a mesh list.
+						ulong materialUID = currentDocumentUID | materialId;
+						if (currentMaterialUID != materialUID)
 						{
-							ulong materialUID = (ulong)face.MaterialElementId.IntegerValue & 0x00000000ffffffff;
-							ulong documentUID = currentDocumentUID;
-							// Face materials use the same document-plus-id key as OnMaterial, so
-							// solids and polymeshes with one material share a mesh list.
-							ulong num3 = documentUID | materialUID;
-							if (currentMaterialUID != num3)
-							{
-								RevitMaterialManager revitMaterialManager = materialManager;
-								ulong materialUID2 = num3;
-								Face face2 = face;
-								Document document = documentStack.Peek();
-								ulong materialUID3 = revitMaterialManager.SelectMaterial(materialUID2, face2, document);
-								SelectCurrentMaterial(materialUID3);
-							}
-							// The transform at the top of the stack is captured now; the stack
-							// changes after this call returns.
-							IRevitMesh revitMesh = new RevitMeshSIMD(transformationStack.Peek(), mesh);
-							revitMesh.SetDoubleSided(isElementDoubleSided);
-							ulong num4 = (ulong)revitMesh.GetVerticesCount();
-							nVertices += (ulong)num4;
-							currentMeshes.Add(revitMesh);
+							SelectCurrentMaterial(materialManager.SelectMaterial(materialUID, face, documentStack.Peek()));
 						}
+						// The transform at the top of the stack is captured now; the stack
+						// changes after this call returns.
+						IRevitMesh revitMesh = new RevitMeshSIMD(transformationStack.Peek(), mesh);
+						revitMesh.SetDoubleSided(isElementDoubleSided);
+						nVertices += (ulong)revitMesh.GetVerticesCount();
+						currentMeshes.Add(revitMesh);
 					}
-					num++;
-					continue;
 				}
-				break;
 			}
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementDecal(Element element)
 		{
 			ElementId typeId = element.GetTypeId();
 			ElementType elementType = documentStack.Peek().GetElement(typeId) as ElementType;
 			// The decal family name differs by Revit UI language, so the match uses the localized
 			// name for the running language.
-			if (elementType != null && !(elementType.FamilyName != GetLocalizedDecalName(CsAddpanel.m_application.ControlledApplication.Language)))
+			if (elementType != null && elementType.FamilyName == GetLocalizedDecalName(CsAddpanel.m_application.ControlledApplication.Language))
 			{
 				return true;
 			}
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsDecalCurved(Element element)
 		{
 			GeometryElement geometryElement = element.get_Geometry(geometryOptions);
@@ -333,7 +282,7 @@ namespace RevitExporter
 				{
 					if (current.GetType().Name == "Arc")
 					{
-						arcCount = arcCount + 1;
+						arcCount++;
 					}
 				}
 				// A curved decal is recognised by its geometry holding exactly two arcs; any other
@@ -365,14 +314,14 @@ namespace RevitExporter
 			exportedDecals.Add(decalElement.Id.IntegerValue);
 			currentMaterialUID = materialManager.SelectMaterial(decalElement);
 			SelectCurrentMaterial(currentMaterialUID);
-			Autodesk.Revit.DB.Transform transform = transformationStack.Peek();
+			Transform transform = transformationStack.Peek();
 			GeometryElement geometryElement = decalElement.get_Geometry(geometryOptions);
-			List<XYZ> list = new List<XYZ>(4);
+			List<XYZ> points = new List<XYZ>(4);
 			foreach (GeometryObject current in geometryElement)
 			{
 				if (current.GetType().Name == "Line" && current is Line line)
 				{
-					list.Add(line.Origin);
+					points.Add(line.Origin);
 				}
 			}
 			// Two triangles, (0,2,1) and (0,3,2), split the quad built from the line origins; this
@@ -393,7 +342,7 @@ namespace RevitExporter
 				new UV(1.0, 0.0),
 				new UV(0.0, 0.0)
 			};
-			IRevitMesh revitMesh = new RevitMeshSIMD(transform, list, facetIndices, null, textureUVs);
+			IRevitMesh revitMesh = new RevitMeshSIMD(transform, points, facetIndices, null, textureUVs);
 			// Decals are forced double-sided so they show from either side of the host surface.
 			revitMesh.SetDoubleSided(isDoubleSided: true);
 			currentMeshes.Add(revitMesh);
@@ -404,127 +353,100 @@ namespace RevitExporter
 			exportedDecals.Add(decalElement.Id.IntegerValue);
 			currentMaterialUID = materialManager.SelectMaterial(decalElement);
 			SelectCurrentMaterial(currentMaterialUID);
-			Autodesk.Revit.DB.Transform transform = transformationStack.Peek();
+			Transform transform = transformationStack.Peek();
 			GeometryElement geometryElement = decalElement.get_Geometry(geometryOptions);
-			Arc arc = null;
+			Arc arc1 = null;
 			Arc arc2 = null;
-			IEnumerator<GeometryObject> enumerator = geometryElement.GetEnumerator();
 			bool isVertical = true;
-			bool flag = true;
-			if (enumerator.MoveNext())
+			bool first = true;
+			foreach (GeometryObject current in geometryElement)
 			{
-				do
+				if (current.GetType().Name == "Arc")
 				{
-					GeometryObject current = enumerator.Current;
-					if (current.GetType().Name == "Arc")
+					// isVertical stays true only if no arc is the first geometry object; a
+					// decal that starts with an arc gets its UVs laid out along the other
+					// axis.
+					isVertical = isVertical && !first;
+					if (arc1 == null)
 					{
-						// isVertical stays true only if no arc is the first geometry object; a
-						// decal that starts with an arc gets its UVs laid out along the other
-						// axis.
-						isVertical = isVertical && !flag;
-						if (arc == null)
-						{
-							arc = (Arc)current;
-						}
-						else
-						{
-							arc2 = (Arc)current;
-						}
+						arc1 = (Arc)current;
 					}
-					flag = false;
+					else
+					{
+						arc2 = (Arc)current;
+					}
 				}
-				while (enumerator.MoveNext());
+				first = false;
 			}
-			IList<XYZ> list = arc.Tessellate();
-			IList<XYZ> list2 = arc2.Tessellate();
-			int count = list.Count;
-			int count2 = list2.Count;
-			int num2 = count2 + count;
-			// Each of the count-1 segments between the arcs becomes two triangles, six indices, so
+			IList<XYZ> points1 = arc1.Tessellate();
+			IList<XYZ> points2 = arc2.Tessellate();
+			int count1 = points1.Count;
+			int count2 = points2.Count;
+			int pointCount = count2 + count1;
+			// Each of the count1-1 segments between the arcs becomes two triangles, six indices, so
 			// 4 points per arc give 18 indices.
-			int num3 = count * 6 - 6;
-			List<XYZ> list3 = new List<XYZ>(num2);
-			List<UV> list4 = new List<UV>(num2);
+			int indexCount = count1 * 6 - 6;
+			List<XYZ> points = new List<XYZ>(pointCount);
+			List<UV> uvs = new List<UV>(pointCount);
 			// The UV step spreads the points evenly across 0 to 1; for 5 points the step is 0.25.
 			// A single-point arc divides by zero.
-			double num4 = 1.0 / (double)(count - 1);
-			int i = 0;
-			if (0 < count)
+			double step = 1.0 / (count1 - 1);
+			for (int i = 0; i < count1; i++)
 			{
-				do
+				points.Add(points1[i]);
+				if (isVertical)
 				{
-					list3.Add(list[i]);
-					if (isVertical)
-					{
-						list4.Add(new UV(1.0 - (double)i * num4, 1.0));
-					}
-					else
-					{
-						list4.Add(new UV(0.0, 1.0 - (double)i * num4));
-					}
-					i++;
+					uvs.Add(new UV(1.0 - i * step, 1.0));
 				}
-				while (i < count);
+				else
+				{
+					uvs.Add(new UV(0.0, 1.0 - i * step));
+				}
 			}
-			num4 = 1.0 / (double)(count2 - 1);
-			int j = 0;
-			if (0 < count2)
+			step = 1.0 / (count2 - 1);
+			for (int i = 0; i < count2; i++)
 			{
-				do
+				points.Add(points2[i]);
+				if (isVertical)
 				{
-					list3.Add(list2[j]);
-					if (isVertical)
-					{
-						list4.Add(new UV((double)j * num4, 0.0));
-					}
-					else
-					{
-						list4.Add(new UV(1.0, (double)j * num4));
-					}
-					j++;
+					uvs.Add(new UV(i * step, 0.0));
 				}
-				while (j < count2);
+				else
+				{
+					uvs.Add(new UV(1.0, i * step));
+				}
 			}
-			List<int> list5 = new List<int>(num3);
-			int num5 = 0;
-			if (0 < count - 1)
+			List<int> indices = new List<int>(indexCount);
+			// The second arc is walked backwards from its last index (count1*2-1), which
+			// assumes both arcs tessellate to the same point count and run in opposite
+			// directions.
+			for (int j = 0, k = count1 * 2 - 1; j < count1 - 1; j++, k--)
 			{
-				// The second arc is walked backwards from its last index (count*2-1), which
-				// assumes both arcs tessellate to the same point count and run in opposite
-				// directions.
-				int num6 = count * 2 - 1;
-				do
-				{
-					list5.Add(num5);
-					list5.Add(num5 + 1);
-					list5.Add(num6);
-					list5.Add(num5 + 1);
-					list5.Add(num6 - 1);
-					list5.Add(num6);
-					num5++;
-					num6--;
-				}
-				while (num5 < count - 1);
+				indices.Add(j);
+				indices.Add(j + 1);
+				indices.Add(k);
+				indices.Add(j + 1);
+				indices.Add(k - 1);
+				indices.Add(k);
 			}
-			IRevitMesh revitMesh = new RevitMeshSIMD(transform, list3, list5, null, list4);
+			IRevitMesh revitMesh = new RevitMeshSIMD(transform, points, indices, null, uvs);
 			revitMesh.SetDoubleSided(isDoubleSided: true);
 			currentMeshes.Add(revitMesh);
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementStructural(Element element)
 		{
 			Category category = element.Category;
 			if (category != null)
 			{
 				int integerValue = category.Id.IntegerValue;
-				if (integerValue == -2001320
+				if (integerValue == (int)BuiltInCategory.OST_StructuralFraming
 					|| integerValue == -2000175
 					|| integerValue == -2000017
 					|| integerValue == -2000018
 					|| integerValue == -2000019
 					|| integerValue == -2000020
-					|| integerValue == -2000126)
+					|| integerValue == (int)BuiltInCategory.OST_StairsRailing)
 				{
 					return true;
 				}
@@ -532,14 +454,13 @@ namespace RevitExporter
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementRailings(Element element)
 		{
 			Category category = element.Category;
 			if (category != null)
 			{
 				int integerValue = category.Id.IntegerValue;
-				if (integerValue == -2000175 || integerValue == -2000126)
+				if (integerValue == -2000175 || integerValue == (int)BuiltInCategory.OST_StairsRailing)
 				{
 					return true;
 				}
@@ -547,15 +468,13 @@ namespace RevitExporter
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementLink(Element element)
 		{
 			Category category = element.Category;
 			if (category != null)
 			{
 				int integerValue = category.Id.IntegerValue;
-				int num = -2001352;
-				if (integerValue.Equals(num))
+				if (integerValue == (int)BuiltInCategory.OST_RvtLinks)
 				{
 					return true;
 				}
@@ -563,31 +482,30 @@ namespace RevitExporter
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementInInteriorCategory(Element element)
 		{
 			Category category = element.Category;
 			if (category != null)
 			{
 				int integerValue = category.Id.IntegerValue;
-				if (integerValue == -2000080
-					|| integerValue == -2001000
-					|| integerValue == -2001040
-					|| integerValue == -2001060
-					|| integerValue == -2001100
-					|| integerValue == -2001140
-					|| integerValue == -2001160
-					|| integerValue == -2001350
-					|| integerValue == -2008013
-					|| integerValue == -2008075
-					|| integerValue == -2008077
-					|| integerValue == -2008079
-					|| integerValue == -2008081
-					|| integerValue == -2008085
-					|| integerValue == -2008083
-					|| integerValue == -2008087
-					|| integerValue == -2000151
-					|| integerValue == -2001120)
+				if (integerValue == (int)BuiltInCategory.OST_Furniture
+					|| integerValue == (int)BuiltInCategory.OST_Casework
+					|| integerValue == (int)BuiltInCategory.OST_ElectricalEquipment
+					|| integerValue == (int)BuiltInCategory.OST_ElectricalFixtures
+					|| integerValue == (int)BuiltInCategory.OST_FurnitureSystems
+					|| integerValue == (int)BuiltInCategory.OST_MechanicalEquipment
+					|| integerValue == (int)BuiltInCategory.OST_PlumbingFixtures
+					|| integerValue == (int)BuiltInCategory.OST_SpecialityEquipment
+					|| integerValue == (int)BuiltInCategory.OST_DuctTerminal
+					|| integerValue == (int)BuiltInCategory.OST_TelephoneDevices
+					|| integerValue == (int)BuiltInCategory.OST_NurseCallDevices
+					|| integerValue == (int)BuiltInCategory.OST_SecurityDevices
+					|| integerValue == (int)BuiltInCategory.OST_CommunicationDevices
+					|| integerValue == (int)BuiltInCategory.OST_FireAlarmDevices
+					|| integerValue == (int)BuiltInCategory.OST_DataDevices
+					|| integerValue == (int)BuiltInCategory.OST_LightingDevices
+					|| integerValue == (int)BuiltInCategory.OST_GenericModel
+					|| integerValue == (int)BuiltInCategory.OST_LightingFixtures)
 				{
 					return true;
 				}
@@ -595,7 +513,6 @@ namespace RevitExporter
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool IsElementInDoubleSidedCategory(Element element)
 		{
 			Category category = element.Category;
@@ -609,7 +526,7 @@ namespace RevitExporter
 					parent = parent.Parent;
 				}
 				int integerValue = parent.Id.IntegerValue;
-				if (integerValue == -2000038 || integerValue == -2001260 || integerValue == -2000182)
+				if (integerValue == (int)BuiltInCategory.OST_Ceilings || integerValue == (int)BuiltInCategory.OST_Site || integerValue == -2000182)
 				{
 					return true;
 				}
@@ -626,15 +543,13 @@ namespace RevitExporter
 			this.m_pModelData = pModelData;
 			mainDocument = document;
 			this.exportingOptions = exportingOptions;
-			RevitMaterialManager revitMaterialManager = new RevitMaterialManager();
-			materialManager = revitMaterialManager;
-			revitMaterialManager.Init(document);
+			materialManager = new RevitMaterialManager();
+			materialManager.Init(document);
 			// This must be set after Init and before any material is selected so that every
 			// selection honours it.
 			materialManager.MergeIfcMaterials = exportingOptions.MergeIfcMaterials;
-			Options options = mainDocument.Application.Create.NewGeometryOptions();
-			geometryOptions = options;
-			options.ComputeReferences = true;
+			geometryOptions = mainDocument.Application.Create.NewGeometryOptions();
+			geometryOptions.ComputeReferences = true;
 			// Fine detail makes ExportSolids and the decal checks read the most detailed geometry
 			// Revit offers.
 			geometryOptions.DetailLevel = ViewDetailLevel.Fine;
@@ -696,7 +611,6 @@ namespace RevitExporter
 			return "Decal";
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool Start()
 		{
 			documentStack.Clear();
@@ -721,7 +635,6 @@ namespace RevitExporter
 			this.clock.Stop();
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual bool IsCanceled()
 		{
 			return false;
@@ -730,8 +643,7 @@ namespace RevitExporter
 		public virtual RenderNodeAction OnViewBegin(ViewNode node)
 		{
 			// The solids pass may tessellate at a different level of detail than the main pass.
-			int num = (IsSolidsPass ? exportingOptions.GetSolidsLOD() : exportingOptions.LevelOfDetail);
-			node.LevelOfDetail = num;
+			node.LevelOfDetail = IsSolidsPass ? exportingOptions.GetSolidsLOD() : exportingOptions.LevelOfDetail;
 			return RenderNodeAction.Proceed;
 		}
 
@@ -746,7 +658,7 @@ namespace RevitExporter
 		public virtual RenderNodeAction OnInstanceBegin(InstanceNode node)
 		{
 			ElementId symbolId = node.GetSymbolGeometryId().SymbolId;
-			Autodesk.Revit.DB.Element element = documentStack.Peek().GetElement(symbolId);
+			Element element = documentStack.Peek().GetElement(symbolId);
 			if (element != null && element.GetType().Name == "CADLinkType")
 			{
 				// Imported CAD geometry is marked double-sided because its faces often lack a
@@ -762,13 +674,13 @@ namespace RevitExporter
 
 		public virtual void OnInstanceEnd(InstanceNode node)
 		{
-			Autodesk.Revit.DB.Transform value = transformationStack.Pop();
+			Transform transform = transformationStack.Pop();
 			isElementDoubleSided = isCategoryDoubleSided;
 			if (hasGeometry)
 			{
 				// Node ids start at 1 and go up only for instances with geometry, so ids are dense
 				// over exported instances.
-				modelNodes.Add(++modelNodeId, value);
+				modelNodes.Add(++modelNodeId, transform);
 			}
 		}
 
@@ -792,7 +704,7 @@ namespace RevitExporter
 		public virtual RenderNodeAction OnElementBegin(ElementId elementId)
 		{
 			streamWriter.Write("ElementBegin " + elementId.IntegerValue + "\r\n");
-			Autodesk.Revit.DB.Element element = documentStack.Peek().GetElement(elementId);
+			Element element = documentStack.Peek().GetElement(elementId);
 			if (element != null)
 			{
 				if (exportingOptions.SkipInteriorDetails && IsElementInInteriorCategory(element))
@@ -833,28 +745,12 @@ namespace RevitExporter
 				{
 					if (!exportedDecals.Contains(elementId.IntegerValue))
 					{
-						if (IsDecalCurved(element))
-						{
-							ExportDecalCurved(element);
-						}
-						else
-						{
-							ExportDecalFlat(element);
-						}
+						ExportDecal(element);
 					}
 					return RenderNodeAction.Skip;
 				}
 			}
-			RenderNodeAction result;
-			if (IsSolidsPass)
-			{
-				result = RenderNodeAction.Skip;
-			}
-			else
-			{
-				result = RenderNodeAction.Proceed;
-			}
-			return result;
+			return IsSolidsPass ? RenderNodeAction.Skip : RenderNodeAction.Proceed;
 		}
 
 		public virtual void OnElementEnd(ElementId elementId)
@@ -883,8 +779,7 @@ namespace RevitExporter
 		public virtual void OnPolymesh(PolymeshTopology polyMesh)
 		{
 			IRevitMesh revitMesh = new RevitMeshSIMD(transformationStack.Peek(), polyMesh);
-			ulong num = (ulong)revitMesh.GetVerticesCount();
-			nVertices += (ulong)num;
+			nVertices += (ulong)revitMesh.GetVerticesCount();
 			revitMesh.SetDoubleSided(isElementDoubleSided);
 			hasGeometry = true;
 			// currentMeshes must already be set by OnMaterial; a polymesh before any material
