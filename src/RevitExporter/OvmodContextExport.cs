@@ -188,14 +188,13 @@ namespace RevitExporter
                     {
                         // insertionPoint 0 selects the non-shared base point and any other value
                         // selects the shared one. If several match, the last one enumerated wins.
-                        if (pb.IsShared == (insertionPoint == 0 ? false : true))
+                        if (pb.IsShared == (insertionPoint != 0))
                         {
                             double angle = 0;
-                            Element project = (Element)basePointEnumerator.Current;
-                            Parameter a = (basePointEnumerator.Current as Element).get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
-                            if (a != null)
+                            Parameter angleParameter = pb.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
+                            if (angleParameter != null)
                             {
-                                angle = a.AsDouble();
+                                angle = angleParameter.AsDouble();
                             }
                             // The angle is negated, so the rotation runs opposite to the stored
                             // base point angle.
@@ -218,7 +217,7 @@ namespace RevitExporter
                 return ret;
             }
 
-            ProjectPosition projectPosition = MultiVerFunc.GetProjectPosition(mainDocument); ;
+            ProjectPosition projectPosition = MultiVerFunc.GetProjectPosition(mainDocument);
             double currentAngle = projectPosition.Angle;
             double currentElevation = projectPosition.Elevation;
             double currentNS = projectPosition.NorthSouth;
@@ -253,9 +252,7 @@ namespace RevitExporter
 
         private void ExportSolids(Element element)
         {
-            Options options = geometryOptions;
-
-            GeometryElement e = element.get_Geometry(options);
+            GeometryElement e = element.get_Geometry(geometryOptions);
             foreach (GeometryObject geometryObject in e)
             {
                 ExportGeometryObject(geometryObject);
@@ -338,8 +335,7 @@ namespace RevitExporter
 
 
                 polyMesh.SetDoubleSided(isElementDoubleSided);
-                ulong verticesCount = (ulong)polyMesh.GetVerticesCount();
-                nVertices += verticesCount;
+                nVertices += (ulong)polyMesh.GetVerticesCount();
                 AddCurrentMesh(polyMesh);
             }
         }
@@ -369,7 +365,7 @@ namespace RevitExporter
                 int arcCount = 0;
                 foreach (GeometryObject obj in geometryElement)
                 {
-                    if (((object)obj).GetType().Name == "Arc")
+                    if (obj.GetType().Name == "Arc")
                     {
                         arcCount++;
                     }
@@ -411,7 +407,7 @@ namespace RevitExporter
             List<XYZ> points = new List<XYZ>(4);
             foreach (GeometryObject obj in e)
             {
-                if (((object)obj).GetType().Name == "Line")
+                if (obj.GetType().Name == "Line")
                 {
                     Line line = obj as Line;
                     if (line != null)
@@ -456,7 +452,7 @@ namespace RevitExporter
             bool first = true;
             foreach (GeometryObject obj in geometryElement)
             {
-                if (((object)obj).GetType().Name == "Arc")
+                if (obj.GetType().Name == "Arc")
                 {
                     if (!first)
                     {
@@ -523,20 +519,17 @@ namespace RevitExporter
             // opposite directions. This assumes m equals n.
             int k = 2 * n - 1;
             // With fewer than two points on arc1 no strip can be formed, so no indices are added.
-            if (0 < (n - 1))
+            while (j < (n - 1))
             {
-                do
-                {
-                    indices.Add(j);
-                    indices.Add(j + 1);
-                    indices.Add(k);
+                indices.Add(j);
+                indices.Add(j + 1);
+                indices.Add(k);
 
-                    indices.Add(j + 1);
-                    indices.Add(k - 1);
-                    indices.Add(k);
-                    j++;
-                    k--;
-                } while (j < (n - 1));
+                indices.Add(j + 1);
+                indices.Add(k - 1);
+                indices.Add(k);
+                j++;
+                k--;
             }
 
             IRevitMesh polyMesh = new RevitMeshSIMD(tr, points, indices, null, uvList);
@@ -632,14 +625,11 @@ namespace RevitExporter
             if (category != null)
             {
                 // If not top category find the top category
-                if (category.Parent != null)
+                // The walk climbs to the root category, so subcategories of ceilings or site
+                // count as double sided too.
+                while (category.Parent != null)
                 {
-                    // The walk climbs to the root category, so subcategories of ceilings or site
-                    // count as double sided too.
-                    for (; category.Parent != null;)
-                    {
-                        category = category.Parent;
-                    }
+                    category = category.Parent;
                 }
 
                 int id = category.Id.IntegerValue;
@@ -813,7 +803,7 @@ namespace RevitExporter
 
                 ElementId symbolId = node.GetSymbolGeometryId().SymbolId; // save element ID
 
-            Element ele = documentStack.Peek().GetElement(symbolId);
+                Element ele = documentStack.Peek().GetElement(symbolId);
                 // The symbol is looked up in the document currently on top of the stack. CAD link
                 // instances are exported double sided until OnInstanceEnd gives the flag back to
                 // the element's category.
@@ -873,8 +863,7 @@ namespace RevitExporter
                 ulong materialUID = GetElementUID(materialNode.MaterialId);
                 if (currentMaterialUID != materialUID)
                 {
-                    ulong midUpdate = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
-                    currentMaterialUID = midUpdate;
+                    currentMaterialUID = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
                 }
                 // Meshes are grouped by material UID for the current element. m_CurElementMesh
                 // has to be set before any material arrives, or this throws and the error is
@@ -901,12 +890,9 @@ namespace RevitExporter
         {
             try
             {
-                IRevitMesh rMesh = null;
+                IRevitMesh rMesh = new RevitMeshSIMD(transformationStack.Peek(), polyMesh);
 
-                rMesh = new RevitMeshSIMD(transformationStack.Peek(), polyMesh);
-
-                ulong verticesCount = (ulong)rMesh.GetVerticesCount();
-                nVertices += verticesCount;
+                nVertices += (ulong)rMesh.GetVerticesCount();
 
                 rMesh.SetDoubleSided(isElementDoubleSided);
                 hasGeometry = true;
@@ -953,13 +939,11 @@ namespace RevitExporter
                     strValue = null;
                     if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.Double)
                     {
-                        double d_Value = ((Parameter)parameterEnumerator.Current).AsDouble();
-                        strValue = d_Value.ToString();
+                        strValue = ((Parameter)parameterEnumerator.Current).AsDouble().ToString();
                     }
                     else if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.Integer)
                     {
-                        int i_Value = ((Parameter)parameterEnumerator.Current).AsInteger();
-                        strValue = i_Value.ToString();
+                        strValue = ((Parameter)parameterEnumerator.Current).AsInteger().ToString();
                     }
                     else if (((Parameter)parameterEnumerator.Current).StorageType == StorageType.String)
                     {
@@ -1019,11 +1003,9 @@ namespace RevitExporter
             {
                 return element.Category.Name;
             }
-            string value = "";
             try
             {
-                value = ((ElementType)elementType).FamilyName;
-                return value;
+                return ((ElementType)elementType).FamilyName;
             }
 
             catch (System.Exception e)
@@ -1031,8 +1013,7 @@ namespace RevitExporter
                 MyException.ShowException(e);
             }
 
-            value = element.Category.Name;
-            return value;
+            return element.Category.Name;
         }
 
         public void ShowFormProgress(int elementCount)
