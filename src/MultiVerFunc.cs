@@ -19,7 +19,7 @@ class MultiVerFunc
     #endregion
 
     #region 获取工程文档中的属性集
-    public static IList<Autodesk.Revit.DB.Visual.Asset> GetDocAssets(Document document)
+    public static IList<Asset> GetDocAssets(Document document)
         {    
            
 
@@ -28,17 +28,12 @@ class MultiVerFunc
             IEnumerator iter = assets.GetEnumerator();
             // Capacity is preset to the set size so adding items never grows the list. An empty
             // asset set returns an empty list, never null.
-            IList<Autodesk.Revit.DB.Visual.Asset> assetList = new List<Autodesk.Revit.DB.Visual.Asset>(assets.Size);
-            if (iter.MoveNext())
+            IList<Asset> assetList = new List<Asset>(assets.Size);
+            while (iter.MoveNext())
             {
-                do
-                {
-                    // The cast throws InvalidCastException if the set holds anything other than an
-                    // Asset.
-                    assetList.Add((Asset)iter.Current);
-
-                }
-                while (iter.MoveNext());
+                // The cast throws InvalidCastException if the set holds anything other than an
+                // Asset.
+                assetList.Add((Asset)iter.Current);
             }
             return assetList;
         }
@@ -47,12 +42,12 @@ class MultiVerFunc
     public static AssetProperty FindAssetByIndex(Asset asset,int index)
     {
         // Asset derives from AssetProperties, so the indexer reads a property by position.
-        return ((AssetProperties)asset)[index];
+        return asset[index];
     }
 
     public static AssetProperty FindAssetByName(Asset asset,string strName)
     {
-        return ((AssetProperties)asset)[strName];
+        return asset[strName];
     }
 
     public static Autodesk.Revit.DB.Color GetColorByAsset(AssetPropertyDoubleArray4d asset)
@@ -60,9 +55,9 @@ class MultiVerFunc
         // Each of the first three doubles is scaled by 255, truncated and kept to its low byte, so
         // inputs are expected in 0..1: 0.5 gives 127 and 1.0 gives 255. The fourth value is
         // ignored.
-        return new Autodesk.Revit.DB.Color((byte)(((uint)((double)(((AssetPropertyDoubleArray4d)(asset)).GetValueAsDoubles()[0]) * 255)) & 0xFF),
-               (byte)(((uint)((double)(((AssetPropertyDoubleArray4d)(asset)).GetValueAsDoubles()[1]) * 255)) & 0xFF),
-               (byte)(((uint)((double)(((AssetPropertyDoubleArray4d)(asset)).GetValueAsDoubles()[2]) * 255)) & 0xFF)
+        return new Color((byte)((uint)(asset.GetValueAsDoubles()[0] * 255) & 0xFF),
+               (byte)((uint)(asset.GetValueAsDoubles()[1] * 255) & 0xFF),
+               (byte)((uint)(asset.GetValueAsDoubles()[2] * 255) & 0xFF)
                );
     }
 

@@ -44,15 +44,14 @@ namespace DrarazoCLI
 
         private unsafe void DestroyNativeWindow()
         {
-            HWND__* hWnd = _hWnd;
             // A zero handle means no native window exists, so DestroyWindow is skipped.
-            if ((IntPtr)hWnd != IntPtr.Zero)
+            if (_hWnd != null)
             {
-                Module1.DestroyWindow(hWnd);
+                Module1.DestroyWindow(_hWnd);
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // The native window is destroyed only on an explicit Dispose; Dispose(false) leaves it
             // untouched.

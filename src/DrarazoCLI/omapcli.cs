@@ -231,11 +231,10 @@ namespace DrarazoCLI
         {
             // The drawing block is always allocated, so mtd is never null on a new track. These
             // defaults apply until the caller overrides them.
-            tagOApiMapTrackDraw draw = new tagOApiMapTrackDraw();
-            mtd = draw;
-            draw.iLineAlpha = 50;
-            draw.iLineWidth = 3;
-            draw.dwLineClr = 0xFF0000;
+            mtd = new tagOApiMapTrackDraw();
+            mtd.iLineAlpha = 50;
+            mtd.iLineWidth = 3;
+            mtd.dwLineClr = 0xFF0000;
         }
 
         public class tagOApiMapTrackDraw
