@@ -240,10 +240,9 @@ namespace RevitExporter
 					// Invalid meshes are excluded; meshes with any other visibility are kept.
 					if (mesh != null && mesh.Visibility != Visibility.Invalid)
 					{
-						ulong materialId = (ulong)face.MaterialElementId.IntegerValue & 0x00000000ffffffff;
 						// Face materials use the same document-plus-id key as OnMaterial, so
 						// solids and polymeshes with one material share a mesh list.
-						ulong materialUID = currentDocumentUID | materialId;
+						ulong materialUID = GetElementUID(face.MaterialElementId);
 						if (currentMaterialUID != materialUID)
 						{
 							SelectCurrentMaterial(materialManager.SelectMaterial(materialUID, face, documentStack.Peek()));

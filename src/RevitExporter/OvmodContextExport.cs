@@ -98,8 +98,8 @@ namespace RevitExporter
 
         ulong GetElementUID(ElementId eId)
         {
-            // Masked to the low 32 bits, as in ExportSolid, so that a negative ID (-1, no
-            // material) keeps the document part.
+            // Masks to the low 32 bits so that a negative material ID (-1 becomes
+            // 0x00000000ffffffff) cannot overwrite the document bits when ORed.
             ulong elementId = (ulong)eId.IntegerValue & 0x00000000ffffffff;
             return (currentDocumentUID | elementId);
         }
@@ -318,10 +318,7 @@ namespace RevitExporter
                 if (mesh == null || mesh.Visibility == Visibility.Invalid)
                     continue;
 
-                // Masks to the low 32 bits so that a negative material ID (-1 becomes
-                // 0x00000000ffffffff) cannot overwrite the document bits when ORed.
-                ulong materialIdUnique = ((ulong)f.MaterialElementId.IntegerValue & 0x00000000ffffffff);
-                ulong materialUID = (currentDocumentUID | materialIdUnique);
+                ulong materialUID = GetElementUID(f.MaterialElementId);
                 if (currentMaterialUID != materialUID)
                 {
                     // SelectMaterial returns the UID that becomes current. The following faces
