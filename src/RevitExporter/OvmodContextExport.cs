@@ -862,24 +862,29 @@ namespace RevitExporter
                 {
                     currentMaterialUID = materialManager.SelectMaterial(materialUID, materialNode, documentStack.Peek());
                 }
-                // Meshes are grouped by material UID for the current element. m_CurElementMesh
-                // has to be set before any material arrives, or this throws and the error is
-                // shown.
-                if (m_CurElementMesh.ContainsKey(materialUID))
-                {
-                    m_CurPolymeshList = m_CurElementMesh[materialUID];
-                }
-                else
-                {
-                    List<IRevitMesh> currentMeshes = new List<IRevitMesh>();
-                    m_CurPolymeshList = currentMeshes;
-                    m_CurElementMesh.Add(materialUID, currentMeshes);
-                }
+                SelectCurrentPolymeshList(materialUID);
             }
 
             catch (System.Exception e)
             {
                 MyException.ShowException(e);
+            }
+        }
+
+        // Meshes are grouped by material UID for the current element. m_CurElementMesh
+        // has to be set before any material arrives, or this throws and the error is
+        // shown.
+        void SelectCurrentPolymeshList(ulong materialUID)
+        {
+            if (m_CurElementMesh.ContainsKey(materialUID))
+            {
+                m_CurPolymeshList = m_CurElementMesh[materialUID];
+            }
+            else
+            {
+                List<IRevitMesh> currentMeshes = new List<IRevitMesh>();
+                m_CurPolymeshList = currentMeshes;
+                m_CurElementMesh.Add(materialUID, currentMeshes);
             }
         }
 

@@ -111,13 +111,8 @@ namespace RevitExporter
         // Adds a mesh to the current element's list for the current material.
         private void AddCurrentMesh(IRevitMesh mesh)
         {
-            IList<IRevitMesh> meshes;
-            if (!m_CurElementMesh.TryGetValue(currentMaterialUID, out meshes))
-            {
-                meshes = new List<IRevitMesh>();
-                m_CurElementMesh.Add(currentMaterialUID, meshes);
-            }
-            meshes.Add(mesh);
+            SelectCurrentPolymeshList(currentMaterialUID);
+            m_CurPolymeshList.Add(mesh);
         }
 
         public virtual void Finish()
